@@ -1,0 +1,763 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Threading;
+using Microsoft.Web.WebView2.Core;
+using Synenor.Desktop.Controls;
+using Synenor.Desktop.Models;
+using Synenor.Desktop.Services;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Windowing;
+using Windows.System;
+using Windows.Graphics;
+
+namespace Synenor.Desktop;
+
+public sealed partial class MainWindow : Window
+{
+    private void RegisterNavigationShortcuts()
+    {
+        var focusContacts = new KeyboardAccelerator { Key = VirtualKey.L, Modifiers = VirtualKeyModifiers.Control | VirtualKeyModifiers.Shift };
+        focusContacts.Invoked += (sender, args) =>
+        {
+            args.Handled = true;
+            ContactSidebar.FocusContactList();
+        };
+
+        var focusSearch = new KeyboardAccelerator { Key = VirtualKey.F, Modifiers = VirtualKeyModifiers.Control };
+        focusSearch.Invoked += (sender, args) =>
+        {
+            args.Handled = true;
+            ContactSidebar.FocusSearch();
+        };
+
+        var focusMessage = new KeyboardAccelerator { Key = VirtualKey.M, Modifiers = VirtualKeyModifiers.Control | VirtualKeyModifiers.Shift };
+        focusMessage.Invoked += (sender, args) =>
+        {
+            args.Handled = true;
+            ConversationPanel.FocusMessageInput();
+        };
+
+        AddCallShortcut(VirtualKey.A, () => { if (CanAnswer()) _ = App.CallCoordinator.AnswerAsync(); });
+        AddCallShortcut(VirtualKey.D, () => { if (CanAnswer()) _ = App.CallCoordinator.DeclineAsync(); });
+        AddCallShortcut(VirtualKey.H, () => { if (App.CallCoordinator.Current?.State == Calling.CallState.Connected) _ = App.CallCoordinator.EndAsync(); });
+
+        if (Content is UIElement rootContent)
+        {
+            rootContent.KeyboardAccelerators.Add(focusContacts);
+            rootContent.KeyboardAccelerators.Add(focusSearch);
+            rootContent.KeyboardAccelerators.Add(focusMessage);
+        }
+    }
+
+    private bool CanAnswer()
+    {
+        var call = App.CallCoordinator.Current;
+        return call is not null && call.State == Calling.CallState.Ringing && !IsLocalCaller(call);
+    }
+
+
+    private void AddCallShortcut(VirtualKey key, Action action)
+    {
+        if (Content is not UIElement rootContent) return;
+        var acceptAccelerator = new KeyboardAccelerator { Key = key, Modifiers = VirtualKeyModifiers.Menu };
+        acceptAccelerator.Invoked += (_, args) =>
+        {
+            if (MainAppView.Visibility != Visibility.Visible) return;
+            args.Handled = true;
+            action();
+        };
+        rootContent.KeyboardAccelerators.Add(acceptAccelerator);
+    }
+
+    private void MainWindow_Activated(object sender, WindowActivatedEventArgs args)
+    {
+        _windowActive = args.WindowActivationState != WindowActivationState.Deactivated;
+        if (!_initialActivationHandled)
+        {
+            _initialActivationHandled = true;
+            EmailTextBox.Focus(FocusState.Programmatic);
+        }
+        UpdateConversationVisibility();
+        if (!_updateCheckStarted && args.WindowActivationState != WindowActivationState.Deactivated)
+        {
+            _updateCheckStarted = true;
+            _ = CheckForUpdatesOnStartupAsync();
+        }
+    }
+
+    private void UpdateConversationVisibility()
+    {
+        var isViewing =
+            _windowActive &&
+            AppWindow.IsVisible &&
+            MainAppView.Visibility == Visibility.Visible;
+
+        ConversationPanel.SetWindowViewingConversation(isViewing);
+    }
+
+    private async void SignInButton_Click(object sender, RoutedEventArgs e)
+    {
+        await SignInAsync();
+    }
+
+    private async void PasswordBox_KeyDown(object sender, KeyRoutedEventArgs e)
+    {
+        if (e.Key != VirtualKey.Enter)
+        {
+            return;
+        }
+
+        e.Handled = true;
+        await SignInAsync();
+    }
+
+    private async Task SignInAsync()
+    {
+        SetSigningInState(isSigningIn: true);
+        SignInInfoBar.IsOpen = false;
+
+        try
+        {
+            var result = await _authenticationService.SignInAsync(
+                EmailTextBox.Text,
+                PasswordBox.Password);
+
+            if (!result.Succeeded)
+            {
+                ShowSignInError(result.ErrorMessage ?? "Synenor could not sign you in.");
+                return;
+            }
+
+            await ContactSidebar.ViewModel.LoadAsync();
+            await App.PresenceService.StartAsync();
+            await App.CallSignalingService.StartAsync();
+            PasswordBox.Password = string.Empty;
+            SignInView.Visibility = Visibility.Collapsed;
+            MainAppView.Visibility = Visibility.Visible;
+            UpdateConversationVisibility();
+        }
+        catch (Exception exception)
+        {
+            _authenticationService.SignOut();
+            ShowSignInError($"Synenor startup error: {exception.Message}");
+        }
+        finally
+        {
+            SetSigningInState(isSigningIn: false);
+        }
+    }
+
+    private async void ApplicationMenu_SettingsRequested(
+        object? sender,
+        EventArgs e)
+{
+    var body = new StackPanel { Spacing = 10 };
+
+    var options = new[]
+    {
+        "Everyone",
+        "Contacts",
+        "Nobody"
+    };
+
+    ComboBox makeCombo(string label, string current)
+    {
+        var combo = new ComboBox
+        {
+            Header = label,
+            HorizontalAlignment = HorizontalAlignment.Stretch
+        };
+
+        foreach (var option in options)
+        {
+            combo.Items.Add(option);
+        }
+
+        combo.SelectedItem =
+            options.Contains(current)
+                ? current
+                : "Contacts";
+
+        return combo;
+    }
+
+    var presence =
+        makeCombo(
+            "Who can see when I'm online or away",
+            App.SelectedUser.PresenceVisibilityAudience);
+
+    var followingMe =
+        makeCombo(
+            "Who can follow my location",
+            App.SelectedUser.FollowingMeAudience);
+
+    var findMe =
+        makeCombo(
+            "Who can use Find Me with me",
+            App.SelectedUser.FindMeAudience);
+
+    var requests =
+        makeCombo(
+            "Who can send me contact requests",
+            App.SelectedUser.ContactRequestAudience);
+
+    var deliveryReceipts = new CheckBox
+    {
+        Content = "Show when I've delivered a message",
+        IsChecked = App.SelectedUser.ShowDeliveryReceipts
+    };
+
+    var readReceipts = new CheckBox
+    {
+        Content = "Show when I've read a message",
+        IsChecked = App.SelectedUser.ShowReadReceipts
+    };
+
+    body.Children.Add(presence);
+    body.Children.Add(followingMe);
+    body.Children.Add(findMe);
+    body.Children.Add(requests);
+    body.Children.Add(deliveryReceipts);
+    body.Children.Add(readReceipts);
+
+    var dialog = new ContentDialog
+    {
+        XamlRoot = RootGrid.XamlRoot,
+        Title = "Settings",
+        PrimaryButtonText = "Save",
+        CloseButtonText = "Cancel",
+        Content = new ScrollViewer
+        {
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            Content = body
+        }
+    };
+
+    void updateDialogSize()
+    {
+        var width =
+            Math.Min(
+                460,
+                Math.Max(
+                    320,
+                    RootGrid.XamlRoot.Size.Width - 80));
+
+        var height =
+            Math.Min(
+                RootGrid.XamlRoot.Size.Height - 72,
+                560);
+
+        dialog.MinWidth = width;
+        dialog.MinHeight = height - 120;
+    }
+
+    try
+    {
+        updateDialogSize();
+        await dialog.ShowAsync();
+    }
+    catch
+    {
+        // ignore
+    }
+}
+
+    private async void ApplicationMenu_EditProfileRequested(
+        object? sender,
+        EventArgs e)
+{
+    var body = new StackPanel { Spacing = 12 };
+
+    var firstName = new TextBox
+    {
+        Header = "First Name",
+        Text = App.SelectedUser.FirstName ?? string.Empty
+    };
+
+    var lastName = new TextBox
+    {
+        Header = "Last Name",
+        Text = App.SelectedUser.LastName ?? string.Empty
+    };
+
+    var bio = new TextBox
+    {
+        Header = "Notes",
+        AcceptsReturn = true,
+        Height = 96,
+        TextWrapping = TextWrapping.Wrap,
+        Text = App.SelectedUser.Bio ?? string.Empty
+    };
+
+    body.Children.Add(firstName);
+    body.Children.Add(lastName);
+    body.Children.Add(bio);
+
+    var dialog = new ContentDialog
+    {
+        XamlRoot = RootGrid.XamlRoot,
+        Title = "Edit Profile",
+        PrimaryButtonText = "Save",
+        CloseButtonText = "Cancel",
+        Content = body
+    };
+
+    ContentDialogResult result;
+
+    try
+    {
+        result = await dialog.ShowAsync();
+    }
+    catch
+    {
+        return;
+    }
+
+    if (result != ContentDialogResult.Primary)
+    {
+        return;
+    }
+
+    var response = await App.AuthenticationService.HttpClient.PutAsJsonAsync(
+        "api/profile",
+        new
+        {
+            firstName = firstName.Text,
+            lastName = lastName.Text,
+            bio = bio.Text
+        });
+
+    if (!response.IsSuccessStatusCode)
+    {
+        return;
+    }
+
+    App.SelectedUser.FirstName = firstName.Text;
+    App.SelectedUser.LastName = lastName.Text;
+    App.SelectedUser.Bio = bio.Text;
+    App.SessionService.SaveUser(App.SelectedUser);
+}
+
+    private async void ApplicationMenu_AddContactRequested(
+        object? sender,
+        EventArgs e)
+    {
+        var email = new TextBox
+        {
+            Header = "Email address",
+            PlaceholderText = "colleague@example.com"
+        };
+
+        var dialog = new ContentDialog
+        {
+            XamlRoot = RootGrid.XamlRoot,
+            Title = "Add Contact",
+            PrimaryButtonText = "Send Request",
+            CloseButtonText = "Cancel",
+            Content = email
+        };
+
+        ContentDialogResult result;
+        try { result = await dialog.ShowAsync(); } catch { return; }
+        if (result != ContentDialogResult.Primary) return;
+
+        try
+        {
+            var response = await App.AuthenticationService.HttpClient.PostAsJsonAsync("contact-requests", new { email = email.Text.Trim() });
+            if (response.IsSuccessStatusCode) await ContactSidebar.ViewModel.LoadAsync();
+        }
+        catch { }
+    }
+
+    private async void ApplicationMenu_FindPeopleRequested(
+        object? sender,
+        EventArgs e)
+    {
+        var body = new StackPanel { Spacing = 14 };
+        var search = new TextBox { Header = "Search people and groups", PlaceholderText = "Name or email" };
+        var existingGroups = new ListBox { SelectionMode = SelectionMode.Single };
+        var people = new ListBox { SelectionMode = SelectionMode.Multiple };
+        var existingGroupTitle = new TextBlock { Text = "My Existing Groups", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold };
+
+        body.Children.Add(search);
+        body.Children.Add(existingGroupTitle);
+        body.Children.Add(existingGroups);
+        body.Children.Add(new TextBlock { Text = "Matching People", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
+        body.Children.Add(people);
+
+        var dialog = new ContentDialog
+        {
+            XamlRoot = RootGrid.XamlRoot,
+            Title = "Chat Center",
+            PrimaryButtonText = "Start Chat",
+            CloseButtonText = "Cancel",
+            Content = body
+        };
+
+        void updateDialogSize()
+        {
+            var dialogWidth = Math.Min(760, Math.Max(420, RootGrid.XamlRoot.Size.Width - 40));
+            var dialogHeight = Math.Min(RootGrid.XamlRoot.Size.Height - 48, 640);
+
+            existingGroups.Height = 160;
+            people.Height = Math.Max(180, dialogHeight - 360);
+            dialog.MinWidth = dialogWidth;
+            dialog.MinHeight = dialogHeight - 80;
+        }
+
+        search.TextChanged += async (_, _) =>
+        {
+            if (search.Text.Trim().Length < 2) { people.ItemsSource = null; return; }
+            try
+            {
+                var response = await App.AuthenticationService.HttpClient.GetAsync("api/contacts/search?q=" + Uri.EscapeDataString(search.Text));
+                if (response.IsSuccessStatusCode) people.ItemsSource = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("people").EnumerateArray().Select(p => new { Name = p.GetProperty("firstName").GetString() + " " + p.GetProperty("lastName").GetString(), Email = p.GetProperty("email").GetString(), Id = p.GetProperty("id").GetString() }).ToList();
+            }
+            catch { }
+        };
+
+        using var loadExistingGroupsResponse =
+            await App.AuthenticationService.HttpClient.GetAsync(
+                "api/group-chats");
+
+        if (loadExistingGroupsResponse.IsSuccessStatusCode)
+        {
+            using var groupDocument =
+                JsonDocument.Parse(
+                    await loadExistingGroupsResponse.Content.ReadAsStringAsync());
+
+            existingGroups.ItemsSource =
+                groupDocument.RootElement.EnumerateArray()
+                    .Select(item =>
+                        new GroupChat(
+                            item.GetProperty("id").GetGuid(),
+                            item.GetProperty("name").GetString() ?? string.Empty))
+                    .ToList();
+
+            async Task OpenExistingGroup()
+            {
+                if (existingGroups.SelectedItem is not GroupChat group)
+                {
+                    return;
+                }
+
+                dialog.Hide();
+
+                await ShowGroupChatAsync(group);
+            }
+
+            existingGroups.SelectionChanged += async (_, e) =>
+            {
+                await OpenExistingGroup();
+
+                existingGroups.SelectedItem = null;
+            };
+
+            existingGroups.KeyDown += async (_, e) =>
+            {
+                if (e.Key != Windows.System.VirtualKey.Enter)
+                {
+                    return;
+                }
+
+                e.Handled = true;
+
+                await OpenExistingGroup();
+            };
+        }
+        try
+        {
+            updateDialogSize();
+            if (await dialog.ShowAsync() != ContentDialogResult.Primary || people.SelectedItems.Count == 0) return;
+            var ids = people.SelectedItems.Cast<dynamic>().Select(i => Guid.Parse((string)i.Id)).ToArray();
+            if (ids.Length == 1) await ContactSidebar.ViewModel.OpenPersonalConversationAsync(ids[0]);
+            else
+            {
+                var response = await App.AuthenticationService.HttpClient.PostAsJsonAsync("api/group-chats", new { name = $"{App.SelectedUser.FirstName} {App.SelectedUser.LastName}'s Group", memberIds = ids });
+                if (response.IsSuccessStatusCode)
+                {
+                    await ShowGroupChatAsync(JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("group").GetProperty("id").GetGuid());
+                }
+            }
+        }
+        catch { }
+    }
+
+    private async void ApplicationMenu_ContactRequestsRequested(
+        object? sender,
+        EventArgs e)
+    {
+        try
+        {
+            var response = await App.AuthenticationService.HttpClient.GetAsync("contact-requests");
+            if (!response.IsSuccessStatusCode)
+            {
+                await ShowMessageAsync("Contact Requests", "Synenor could not load your requests.");
+                return;
+            }
+
+            var requests = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("requests");
+            var panel = new StackPanel { Spacing = 12 };
+            if (requests.GetArrayLength() == 0)
+            {
+                panel.Children.Add(new TextBlock { Text = "You're all caught up.", Opacity = .75 });
+            }
+            else
+                foreach (var request in requests.EnumerateArray())
+                {
+                    var row = new Grid();
+                    row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                    row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                    var text = new StackPanel { Spacing = 2 };
+                    text.Children.Add(new TextBlock { Text = request.GetProperty("requesterName").GetString(), FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
+                    text.Children.Add(new TextBlock { Text = request.GetProperty("requesterEmail").GetString(), Opacity = .75 });
+                    row.Children.Add(text);
+                    var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+                    var accept = new Button { Content = "Accept" };
+                    var deny = new Button { Content = "Deny" };
+                    accept.Click += async (_, _) => { await App.AuthenticationService.HttpClient.PostAsync($"contact-requests/{request.GetProperty("id").GetString()}/accept", null); await ContactSidebar.ViewModel.LoadAsync(); };
+                    deny.Click += async (_, _) => { await App.AuthenticationService.HttpClient.PostAsync($"contact-requests/{request.GetProperty("id").GetString()}/reject", null); await ContactSidebar.ViewModel.LoadAsync(); };
+                    buttons.Children.Add(deny);
+                    buttons.Children.Add(accept);
+                    Grid.SetColumn(buttons, 1);
+                    row.Children.Add(buttons);
+                    panel.Children.Add(row);
+                }
+
+            var dialog = new ContentDialog
+            {
+                XamlRoot = RootGrid.XamlRoot,
+                Title = "Contact Requests",
+                CloseButtonText = "Close",
+                Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = panel }
+            };
+            var dialogWidth = Math.Min(560, Math.Max(380, RootGrid.XamlRoot.Size.Width - 40));
+            dialog.MinWidth = dialogWidth;
+            dialog.MinHeight = Math.Min(RootGrid.XamlRoot.Size.Height - 48, 560);
+            await dialog.ShowAsync();
+        }
+        catch
+        {
+            await ShowMessageAsync("Contact Requests", "Synenor could not reach the server.");
+        }
+    }
+
+    private async void ApplicationMenu_BlockedContactsRequested(
+        object? sender,
+        EventArgs e)
+    {
+        try
+        {
+            var blocked = await _contactService.LoadBlockedUsersAsync();
+            var panel = new StackPanel { Spacing = 12 };
+            if (!blocked.Any()) panel.Children.Add(new TextBlock { Text = "You have not blocked anyone.", Opacity = .75 });
+            else foreach (var person in blocked)
+            {
+                var row = new Grid();
+                row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                var text = new StackPanel { Spacing = 2 };
+                text.Children.Add(new TextBlock { Text = person.Name, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
+                text.Children.Add(new TextBlock { Text = person.Email, Opacity = .75, TextWrapping = TextWrapping.Wrap });
+                row.Children.Add(text);
+                var unblock = new Button { Content = "Unblock", VerticalAlignment = VerticalAlignment.Center };
+                unblock.Click += async (_, _) =>
+                {
+                    var result = await _contactService.UnblockUserAsync(person.UserProfileId);
+                    if (result.Succeeded) await ContactSidebar.ViewModel.LoadAsync();
+                };
+                Grid.SetColumn(unblock, 1);
+                row.Children.Add(unblock);
+                panel.Children.Add(row);
+            }
+            var dialog = new ContentDialog { XamlRoot = RootGrid.XamlRoot, Title = "Blocked Users", CloseButtonText = "Close", Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = panel } };
+            dialog.MinWidth = Math.Min(560, Math.Max(380, RootGrid.XamlRoot.Size.Width - 40));
+            dialog.MinHeight = Math.Min(RootGrid.XamlRoot.Size.Height - 48, 560);
+            await dialog.ShowAsync();
+        }
+        catch { await ShowMessageAsync("Blocked Users", "Synenor could not load blocked users."); }
+    }
+
+    private async void ContactSidebar_RemoveContactRequested(object? sender, Contact contact)
+    {
+        if (await ShowConfirmationAsync("Remove Contact", $"Remove {contact.Name} from your contacts?", "Remove") != ContentDialogResult.Primary) return;
+        try
+        {
+            ContactActionResult result = await _contactService.RemoveContactAsync(contact.UserProfileId);
+            if (!result.Succeeded) { await ShowMessageAsync("Could not remove contact", result.ErrorMessage ?? "Synenor could not remove this contact."); return; }
+            await ContactSidebar.ViewModel.LoadAsync();
+            await ShowMessageAsync("Contact removed", $"{contact.Name} was removed from your contacts.");
+        }
+        catch { await ShowMessageAsync("Could not remove contact", "Synenor could not reach the server."); }
+    }
+
+    private async void ContactSidebar_BlockContactRequested(object? sender, Contact contact)
+    {
+        if (await ShowConfirmationAsync("Block Contact", $"Block {contact.Name}? They will be removed from your contacts and will not be able to send you a contact request while blocked.", "Block") != ContentDialogResult.Primary) return;
+        try
+        {
+            ContactActionResult result = await _contactService.BlockUserAsync(contact.UserProfileId);
+            if (!result.Succeeded) { await ShowMessageAsync("Could not block contact", result.ErrorMessage ?? "Synenor could not block this contact."); return; }
+            await ContactSidebar.ViewModel.LoadAsync();
+            await ShowMessageAsync("Contact blocked", $"{contact.Name} was blocked.");
+        }
+        catch { await ShowMessageAsync("Could not block contact", "Synenor could not reach the server."); }
+    }
+
+    private async Task<ContentDialogResult> ShowConfirmationAsync(string title, string message, string actionText)
+    {
+        var dialog = new ContentDialog { XamlRoot = RootGrid.XamlRoot, Title = title, PrimaryButtonText = actionText, CloseButtonText = "Cancel", Content = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap } };
+        try
+        {
+            var dialogWidth = Math.Min(560, Math.Max(380, RootGrid.XamlRoot.Size.Width - 40));
+            dialog.MinWidth = dialogWidth;
+            dialog.MinHeight = Math.Min(RootGrid.XamlRoot.Size.Height - 48, 500);
+            return await dialog.ShowAsync();
+        }
+        catch { return ContentDialogResult.None; }
+    }
+
+    private async Task CheckForUpdatesOnStartupAsync()
+    {
+        try
+        {
+            var update = await _authenticationService.GetUpdateInfoAsync(GetCurrentVersion());
+            if (!update.IsAvailable || string.IsNullOrWhiteSpace(update.DownloadUrl)) return;
+            var dialog = new ContentDialog
+            {
+                XamlRoot = RootGrid.XamlRoot,
+                Title = "Synenor Update Available",
+                PrimaryButtonText = "Update Now",
+                CloseButtonText = "Remind Me Later",
+                DefaultButton = ContentDialogButton.Primary,
+                Content = $"Version {update.Version ?? "latest"} is ready to install.{Environment.NewLine}{Environment.NewLine}{update.ReleaseNotes}"
+            };
+            var dialogWidth = Math.Min(560, Math.Max(380, RootGrid.XamlRoot.Size.Width - 40));
+            dialog.MinWidth = dialogWidth;
+            dialog.MinHeight = Math.Min(RootGrid.XamlRoot.Size.Height - 48, 500);
+            if (await dialog.ShowAsync() == ContentDialogResult.Primary) await InstallUpdateAsync(update);
+        }
+        catch { }
+    }
+
+    private async Task InstallUpdateAsync(UpdateInfo update)
+    {
+        var packagePath = Path.Combine(Path.GetTempPath(), update.Kind == "windows-msi" ? "Synenor-Update.msi" : "Synenor-Update.zip");
+        try
+        {
+            var progress = new ProgressBar { IsIndeterminate = true, MinWidth = 320 };
+            var dialog = new ContentDialog { XamlRoot = RootGrid.XamlRoot, Title = "Downloading Synenor Update", Content = progress, CloseButtonText = "Cancel" };
+            using var cancellation = new CancellationTokenSource();
+            dialog.CloseButtonClick += (_, _) => cancellation.Cancel();
+            var download = _authenticationService.DownloadUpdateAsync(update, packagePath, cancellation.Token);
+            _ = dialog.ShowAsync();
+            await download;
+            if (update.Kind != "windows-msi")
+            {
+                var updateScriptPath = Path.Combine(AppContext.BaseDirectory, "UpdateSynenor.ps1");
+                var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("powershell.exe", $"-NoLogo -NoProfile -ExecutionPolicy Bypass -File \"{updateScriptPath}\" -PackagePath \"{packagePath}\" -InstallPath \"{AppContext.BaseDirectory.TrimEnd('\\')}\" -ProcessIdToWaitFor {Environment.ProcessId}") { UseShellExecute = false, CreateNoWindow = true });
+                if (process is null) throw new InvalidOperationException("Synenor could not start the update installer.");
+            }
+            else
+            {
+                var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("msiexec.exe", $"/i \"{packagePath}\"") { UseShellExecute = true });
+                if (process is null) throw new InvalidOperationException("Synenor could not start the update installer.");
+            }
+            App.LifecycleService.ConfirmedShutdown = true;
+            Environment.Exit(0);
+        }
+        catch (OperationCanceledException) { TryDelete(packagePath); }
+        catch (Exception exception)
+        {
+            TryDelete(packagePath);
+            await ShowMessageAsync("Update could not install", $"{exception.Message} The update package has been removed.");
+        }
+    }
+
+    private async Task ShowMessageAsync(string title, string message)
+    {
+        try
+        {
+            var dialog = new ContentDialog
+            {
+                XamlRoot = RootGrid.XamlRoot,
+                Title = title,
+                CloseButtonText = "OK",
+                Content = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap }
+            };
+
+            var dialogWidth = Math.Min(560, Math.Max(380, RootGrid.XamlRoot.Size.Width - 40));
+            dialog.MinWidth = dialogWidth;
+            dialog.MinHeight = Math.Min(RootGrid.XamlRoot.Size.Height - 48, 500);
+
+            await dialog.ShowAsync();
+        }
+        catch { }
+    }
+
+    private void SetSigningInState(bool isSigningIn)
+    {
+        SignInButton.IsEnabled = !isSigningIn;
+        EmailTextBox.IsEnabled = !isSigningIn;
+        PasswordBox.IsEnabled = !isSigningIn;
+        SignInProgressRing.IsActive = isSigningIn;
+        SignInProgressRing.Visibility = isSigningIn
+            ? Visibility.Visible
+            : Visibility.Collapsed;
+    }
+
+    private void ShowSignInError(string message)
+    {
+        SignInInfoBar.Message = message;
+        SignInInfoBar.IsOpen = true;
+        PasswordBox.Focus(FocusState.Programmatic);
+    }
+
+
+    private void ContactSidebar_ContactSelected(
+        object? sender,
+        Contact contact)
+    {
+        ConversationPanel.SelectContact(contact);
+    }
+
+
+    private sealed record GroupChat(
+        Guid Id,
+        string Name);
+
+    private sealed record GroupChatMessage(
+        Guid Id,
+        Guid SenderUserProfileId,
+        string SenderName,
+        string Content,
+        DateTimeOffset CreatedAt,
+        string? FileName)
+    {
+        public string Line =>
+            FileName is null ? $"{SenderName}: {Content}" : $"{SenderName}: {Content} [Attachment: {FileName}]";
+    }
+
+
+    private void MainWindow_Closing(AppWindow sender, AppWindowClosingEventArgs args)
+    {
+        if (App.LifecycleService.IsExiting)
+        {
+            return;
+        }
+
+        args.Cancel = true;
+        ConversationPanel.SetWindowViewingConversation(false);
+        App.LifecycleService.HideMainWindow();
+    }
+
+    private async void ApplicationMenu_ExitRequested(
+        object? sender,
+        EventArgs e)
+    {
+        await App.LifecycleService.ExitAsync();
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace Synenor.Desktop.Models;
+
+/// <summary>
+/// Profile of the signed-in account, kept on SessionService.CurrentUser until Clear.
+/// </summary>
+public sealed class AuthenticatedUser
+{
+    public Guid Id { get; set; }
+    public string Email { get; set; } = string.Empty;
+    public string Username { get; set; } = string.Empty;
+    public string DisplayName { get; set; } = string.Empty;
+    public string? About { get; set; }
+    public string? MoodMessage { get; set; }
+    public string? AvatarUrl { get; set; }
+    public DateTimeOffset CreatedAt { get; set; }
+}

@@ -1,0 +1,109 @@
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace Synenor.Desktop.Services;
+
+/// <summary>
+/// Every call builds its own request, so the bearer header is set per request and never on the
+/// shared client's default headers.
+/// </summary>
+public sealed class ApiService
+{
+    private readonly HttpClient _httpClient;
+    private readonly SessionService _sessionService;
+
+    public ApiService(SessionService sessionService)
+    {
+        _sessionService = sessionService;
+
+        // A five-minute PooledConnectionLifetime recycles pooled connections, so a long-running
+        // client picks up DNS changes.
+        var handler = new SocketsHttpHandler
+        {
+            PooledConnectionLifetime = TimeSpan.FromMinutes(5)
+        };
+
+        _httpClient = new HttpClient(handler)
+        {
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("SYNENOR_API_URL") ?? "https://api.messaging.example/"),
+            Timeout = TimeSpan.FromSeconds(30)
+        };
+    }
+
+    public async Task<HttpResponseMessage> PostAsync<T>(
+        string requestUri,
+        T body,
+        bool authenticated = false,
+        CancellationToken cancellationToken = default)
+    {
+        // The request is disposed when the method returns. The caller owns the response and must
+        // dispose it.
+        using var request = new HttpRequestMessage(HttpMethod.Post, requestUri);
+
+        request.Content = JsonContent.Create(body);
+        AddAuthorizationHeader(request, authenticated);
+
+        // Non-success statuses are returned as they are, and each caller decides how to handle
+        // them.
+        return await _httpClient.SendAsync(request, cancellationToken);
+    }
+
+    public async Task<HttpResponseMessage> PutAsync<T>(
+    string requestUri,
+    T body,
+    bool authenticated = false,
+    CancellationToken cancellationToken = default)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Put, requestUri);
+
+        request.Content = JsonContent.Create(body);
+        AddAuthorizationHeader(request, authenticated);
+
+        return await _httpClient.SendAsync(request, cancellationToken);
+    }
+
+    public async Task<HttpResponseMessage> GetAsync(
+        string requestUri,
+        bool authenticated = false,
+        CancellationToken cancellationToken = default)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, requestUri);
+
+        AddAuthorizationHeader(request, authenticated);
+
+        return await _httpClient.SendAsync(request, cancellationToken);
+    }
+
+    public async Task<HttpResponseMessage> DeleteAsync(
+        string requestUri,
+        bool authenticated = false,
+        CancellationToken cancellationToken = default)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Delete, requestUri);
+
+        AddAuthorizationHeader(request, authenticated);
+
+        return await _httpClient.SendAsync(request, cancellationToken);
+    }
+
+    /// <summary>
+    /// The token is read at send time, so tokens stored later apply to later calls. With no token,
+    /// an authenticated call throws before anything is sent.
+    /// </summary>
+    private void AddAuthorizationHeader(HttpRequestMessage request, bool authenticated)
+    {
+        if (!authenticated)
+        {
+            return;
+        }
+
+        if (string.IsNullOrWhiteSpace(_sessionService.AccessToken))
+        {
+            throw new InvalidOperationException("No authenticated Synenor session is available.");
+        }
+
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _sessionService.AccessToken);
+    }
+}

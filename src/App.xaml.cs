@@ -16,6 +16,7 @@ using Windows.Foundation;
 using Windows.Foundation.Collections;
 using Synenor.Desktop.Services;
 using Synenor.Desktop.Calling;
+using Synenor.Desktop.Models;
 
 // To learn more about WinUI 3, see https://docs.microsoft.com/windows/apps/winui/winui3/.
 namespace Synenor.Desktop;
@@ -43,6 +44,9 @@ public partial class App : Application
     public static CallSignalingService CallSignalingService { get; private set; }
     public static CallCoordinator CallCoordinator { get; private set; }
     public static CallToneService CallTones { get; private set; }
+    internal static GroupChatService<MainWindow.GroupChat> GroupChatService { get; private set; }
+    public static ApiService ApiClient => ApiService;
+    public static AuthenticatedUser SelectedUser => SessionService.CurrentUser!;
 
     /// <summary>
     /// Initializes the singleton application object.  This is the first line of authored code
@@ -70,6 +74,7 @@ public partial class App : Application
         // depends on the session.
         CallCoordinator = new CallCoordinator(CallSignalingService);
         CallTones = new CallToneService();
+        GroupChatService = new GroupChatService<MainWindow.GroupChat>(ApiService);
     }
 
     /// <summary>

@@ -81,11 +81,6 @@ public sealed partial class MainWindow : Window
             EmailTextBox.Focus(FocusState.Programmatic);
         }
         UpdateConversationVisibility();
-        if (!_updateCheckStarted && args.WindowActivationState != WindowActivationState.Deactivated)
-        {
-            _updateCheckStarted = true;
-            _ = CheckForUpdatesOnStartupAsync();
-        }
     }
 
     private void UpdateConversationVisibility()
@@ -138,6 +133,11 @@ public sealed partial class MainWindow : Window
             SignInView.Visibility = Visibility.Collapsed;
             MainAppView.Visibility = Visibility.Visible;
             UpdateConversationVisibility();
+            if (!_updateCheckStarted)
+            {
+                _updateCheckStarted = true;
+                _ = CheckForUpdatesAsync();
+            }
         }
         catch (Exception exception)
         {
@@ -338,7 +338,7 @@ public sealed partial class MainWindow : Window
     App.SelectedUser.FirstName = firstName.Text;
     App.SelectedUser.LastName = lastName.Text;
     App.SelectedUser.Bio = bio.Text;
-    App.SessionService.SaveUser(App.SelectedUser);
+    App.SessionService.SetCurrentUser(App.SelectedUser);
 }
 
     private async void ApplicationMenu_AddContactRequested(
@@ -446,7 +446,7 @@ public sealed partial class MainWindow : Window
 
                 dialog.Hide();
 
-                await ShowGroupChatAsync(group);
+                await OpenGroupChatAsync(group);
             }
 
             existingGroups.SelectionChanged += async (_, e) =>
@@ -479,7 +479,7 @@ public sealed partial class MainWindow : Window
                 var response = await App.AuthenticationService.HttpClient.PostAsJsonAsync("api/group-chats", new { name = $"{App.SelectedUser.FirstName} {App.SelectedUser.LastName}'s Group", memberIds = ids });
                 if (response.IsSuccessStatusCode)
                 {
-                    await ShowGroupChatAsync(JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("group").GetProperty("id").GetGuid());
+                    await OpenGroupChatAsync(JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("group").Deserialize<GroupChat>(JsonSerializerOptions.Web)!);
                 }
             }
         }
@@ -551,7 +551,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            var blocked = await _contactService.LoadBlockedUsersAsync();
+            var blocked = await _contactService.GetBlockedUsersAsync();
             var panel = new StackPanel { Spacing = 12 };
             if (!blocked.Any()) panel.Children.Add(new TextBlock { Text = "You have not blocked anyone.", Opacity = .75 });
             else foreach (var person in blocked)
@@ -560,8 +560,8 @@ public sealed partial class MainWindow : Window
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
                 var text = new StackPanel { Spacing = 2 };
-                text.Children.Add(new TextBlock { Text = person.Name, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
-                text.Children.Add(new TextBlock { Text = person.Email, Opacity = .75, TextWrapping = TextWrapping.Wrap });
+                text.Children.Add(new TextBlock { Text = person.DisplayName, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
+                text.Children.Add(new TextBlock { Text = person.Username, Opacity = .75, TextWrapping = TextWrapping.Wrap });
                 row.Children.Add(text);
                 var unblock = new Button { Content = "Unblock", VerticalAlignment = VerticalAlignment.Center };
                 unblock.Click += async (_, _) =>
@@ -624,8 +624,8 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            var update = await _authenticationService.GetUpdateInfoAsync(GetCurrentVersion());
-            if (!update.IsAvailable || string.IsNullOrWhiteSpace(update.DownloadUrl)) return;
+            var update = await _updateService.CheckForUpdateAsync();
+            if (update is null || string.IsNullOrWhiteSpace(update.InstallerUrl)) return;
             var dialog = new ContentDialog
             {
                 XamlRoot = RootGrid.XamlRoot,
@@ -641,40 +641,6 @@ public sealed partial class MainWindow : Window
             if (await dialog.ShowAsync() == ContentDialogResult.Primary) await InstallUpdateAsync(update);
         }
         catch { }
-    }
-
-    private async Task InstallUpdateAsync(UpdateInfo update)
-    {
-        var packagePath = Path.Combine(Path.GetTempPath(), update.Kind == "windows-msi" ? "Synenor-Update.msi" : "Synenor-Update.zip");
-        try
-        {
-            var progress = new ProgressBar { IsIndeterminate = true, MinWidth = 320 };
-            var dialog = new ContentDialog { XamlRoot = RootGrid.XamlRoot, Title = "Downloading Synenor Update", Content = progress, CloseButtonText = "Cancel" };
-            using var cancellation = new CancellationTokenSource();
-            dialog.CloseButtonClick += (_, _) => cancellation.Cancel();
-            var download = _authenticationService.DownloadUpdateAsync(update, packagePath, cancellation.Token);
-            _ = dialog.ShowAsync();
-            await download;
-            if (update.Kind != "windows-msi")
-            {
-                var updateScriptPath = Path.Combine(AppContext.BaseDirectory, "UpdateSynenor.ps1");
-                var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("powershell.exe", $"-NoLogo -NoProfile -ExecutionPolicy Bypass -File \"{updateScriptPath}\" -PackagePath \"{packagePath}\" -InstallPath \"{AppContext.BaseDirectory.TrimEnd('\\')}\" -ProcessIdToWaitFor {Environment.ProcessId}") { UseShellExecute = false, CreateNoWindow = true });
-                if (process is null) throw new InvalidOperationException("Synenor could not start the update installer.");
-            }
-            else
-            {
-                var process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("msiexec.exe", $"/i \"{packagePath}\"") { UseShellExecute = true });
-                if (process is null) throw new InvalidOperationException("Synenor could not start the update installer.");
-            }
-            App.LifecycleService.ConfirmedShutdown = true;
-            Environment.Exit(0);
-        }
-        catch (OperationCanceledException) { TryDelete(packagePath); }
-        catch (Exception exception)
-        {
-            TryDelete(packagePath);
-            await ShowMessageAsync("Update could not install", $"{exception.Message} The update package has been removed.");
-        }
     }
 
     private async Task ShowMessageAsync(string title, string message)
@@ -724,22 +690,6 @@ public sealed partial class MainWindow : Window
         ConversationPanel.SelectContact(contact);
     }
 
-
-    private sealed record GroupChat(
-        Guid Id,
-        string Name);
-
-    private sealed record GroupChatMessage(
-        Guid Id,
-        Guid SenderUserProfileId,
-        string SenderName,
-        string Content,
-        DateTimeOffset CreatedAt,
-        string? FileName)
-    {
-        public string Line =>
-            FileName is null ? $"{SenderName}: {Content}" : $"{SenderName}: {Content} [Attachment: {FileName}]";
-    }
 
 
     private void MainWindow_Closing(AppWindow sender, AppWindowClosingEventArgs args)

@@ -28,6 +28,11 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class SettingsDialogContext
     {
+        public TextBox country, languages, interests;
+        public CheckBox usernameDiscovery, profileDiscovery;
+        public ComboBox aboutVisibility, countryVisibility, languagesVisibility, interestsVisibility;
+        public MainWindow owner;
+
         internal async void SaveSettings(ContentDialog c, ContentDialogButtonClickEventArgs args)
         {
             // The deferral keeps the dialog open while the save is awaited, so that setting Cancel

@@ -25,7 +25,7 @@ namespace Synenor.Desktop
         {
             try
             {
-                using var meResponse = await App.ApiService.GetAsync("api/account/me");
+                using var meResponse = await App.ApiService.GetAsync("api/account/me", true);
                 if (!meResponse.IsSuccessStatusCode)
                 {
                     await ShowMessageAsync("Edit Profile", "Synenor could not load your profile.");
@@ -108,7 +108,7 @@ namespace Synenor.Desktop
                             about = aboutBox.Text?.Trim() ?? string.Empty
                         };
 
-                        using var response = await App.ApiService.PutAsJsonAsync("api/account/profile", requestContent);
+                        using var response = await App.ApiService.PutAsync("api/account/profile", requestContent, true);
                         if (!response.IsSuccessStatusCode)
                         {
                             string message;
@@ -154,6 +154,9 @@ namespace Synenor.Desktop
                 // which means the PUT succeeded.
                 if (dialogResult == ContentDialogResult.Primary)
                 {
+                    // The signed-in user shown in the app takes the saved name.
+                    App.SessionService.CurrentUser!.DisplayName = displayNameBox.Text.Trim();
+                    App.SessionService.CurrentUser.About = aboutBox.Text.Trim();
                     await ShowMessageAsync("Profile updated", "Your display name and About Me were saved.");
                 }
             }
@@ -286,7 +289,7 @@ namespace Synenor.Desktop
                 {
                     var person = await searchService.GetPersonAsync(selected.Username);
                     selected.DisplayName = string.IsNullOrWhiteSpace(person.DisplayName) ? selected.Username : person.DisplayName;
-                    detailsText.Text = "Username: " + person.Username + Environment.NewLine + "Country: " + person.CountryCode + Environment.NewLine + "Language: " + person.LanguageCode + Environment.NewLine + "About: " + person.About;
+                    detailsText.Text = "Username: " + person.Username + Environment.NewLine + "Country: " + person.CountryCode + Environment.NewLine + "Language: " + person.Languages + Environment.NewLine + "About: " + person.About;
                     sendRequestButton.IsEnabled = true;
                 }
                 catch (Exception ex)
@@ -312,14 +315,14 @@ namespace Synenor.Desktop
                 busy = true;
                 try
                 {
-                    using var response = await App.ApiService.PostAsJsonAsync("api/contacts/requests", new { username = selected.Username });
+                    using var response = await App.ApiService.PostAsync("api/contacts/requests", new { username = selected.Username }, true);
                     if (!response.IsSuccessStatusCode)
                     {
                         statusText.Text = "Synenor could not send the contact request.";
                         return;
                     }
 
-                    await ShowToastAsync("Contact request sent.");
+                    statusText.Text = "Contact request sent.";
                     // The request succeeded here, so the item is marked as a contact before the
                     // selection is cleared.
                     selected.IsContact = true;

@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Synenor.Desktop.Calling;
 using Synenor.Desktop.Models;
-using Synenor.Desktop.Realtime;
 
 namespace Synenor.Desktop;
 
@@ -24,7 +23,7 @@ public sealed partial class MainWindow : Window
         JsonElement profile = default;
         try
         {
-            using var response = await App.ApiService.GetAsync("api/account/me");
+            using var response = await App.ApiService.GetAsync("api/account/me", true);
             if (!response.IsSuccessStatusCode) { await ShowMessageAsync("Settings", "Could not load your profile settings."); return; }
             using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             profile = document.RootElement;
@@ -50,7 +49,7 @@ public sealed partial class MainWindow : Window
                 // Photo visibility is not edited here, so the loaded value, or Everyone, is sent
                 // back unchanged.
                 var request = new { countryCode = country.Text.Trim(), languages = languages.Text.Trim(), interests = interests.Text.Trim(), isDiscoverableByUsername = usernameDiscovery.IsChecked == true, isDiscoverableByProfile = profileDiscovery.IsChecked == true, aboutVisibility = Mode(aboutVisibility), countryVisibility = Mode(countryVisibility), languagesVisibility = Mode(languagesVisibility), interestsVisibility = Mode(interestsVisibility), profilePhotoVisibility = S("profilePhotoVisibility", "Everyone") };
-                using var save = await App.ApiService.PutAsJsonAsync("api/account/me/profile-privacy", request);
+                using var save = await App.ApiService.PutAsync("api/account/me/profile-privacy", request, true);
                 if (!save.IsSuccessStatusCode) await ShowMessageAsync("Settings", "Profile and privacy could not be saved.");
             };
             await dialog.ShowAsync();
@@ -85,7 +84,7 @@ public sealed partial class MainWindow : Window
         name.TextChanged += (_, _) => dialog.IsPrimaryButtonEnabled = !string.IsNullOrWhiteSpace(name.Text) && members.SelectedItems.Count is >= 2 and <= 31;
         members.SelectionChanged += (_, _) => dialog.IsPrimaryButtonEnabled = !string.IsNullOrWhiteSpace(name.Text) && members.SelectedItems.Count is >= 2 and <= 31;
         if (await dialog.ShowAsync() is not ContentDialogResult.Primary) return null;
-        using var response = await App.ApiService.PostAsync("api/groups/", new { name = name.Text.Trim(), memberIds = members.SelectedItems.Cast<Contact>().Select(contact => contact.UserProfileId).ToArray() });
+        using var response = await App.ApiService.PostAsync("api/groups/", new { name = name.Text.Trim(), memberIds = members.SelectedItems.Cast<Contact>().Select(contact => contact.UserProfileId).ToArray() }, true);
         return await ReadGroupResponseAsync<GroupChat>(response);
     }
 

@@ -3,7 +3,6 @@ using Microsoft.Web.WebView2.Core;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Microsoft.Web.WebView2.Core.Raw;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Windows.Foundation;
@@ -103,11 +102,5 @@ public sealed partial class MainWindow : Window
         // Close is the default button, so pressing Enter cancels rather than confirms.
         var dialog = new ContentDialog { XamlRoot = RootGrid.XamlRoot, Title = title, Content = message, PrimaryButtonText = actionText, CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };
         return await dialog.ShowAsync();
-    }
-
-    private async System.Threading.Tasks.Task ShowMessageAsync(string title, string message)
-    {
-        var dialog = new ContentDialog { XamlRoot = RootGrid.XamlRoot, Title = title, Content = message, CloseButtonText = "OK" };
-        await dialog.ShowAsync();
     }
 }

@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
         Activated += MainWindow_Activated;
         AppWindow.Closing += MainWindow_Closing;
         ApplicationMenu.ExitRequested += ApplicationMenu_ExitRequested;
-        ContactSidebar.FindPeopleRequested += ApplicationMenu_FindPeopleRequested;
+        ContactSidebar.FindPeopleRequested += (_, _) => FindPeopleAsync();
         ContactSidebar.VoiceCallRequested += async (_, contact) =>
             await App.CallCoordinator.StartAsync(contact.UserProfileId, CallType.Voice);
         ContactSidebar.VideoCallRequested += async (_, contact) =>
@@ -96,35 +96,6 @@ public sealed partial class MainWindow : Window
         App.CallCoordinator.Changed += (_, _) => DispatcherQueue.TryEnqueue(UpdateCallPanel);
         App.CallCoordinator.Error += (_, error) =>
             DispatcherQueue.TryEnqueue(() => ShowCallError(error));
-    }
-
-    private async void InitializeCallMedia()
-    {
-        await CallMediaWebView.EnsureCoreWebView2Async();
-        var webView = CallMediaWebView.CoreWebView2;
-        webView.IsMuted = true;
-        webView.WebMessageReceived += HandleCallMediaMessage;
-        webView.PermissionRequested += (_, args) =>
-        {
-            var permission = args.PermissionKind;
-            // Only the exact media page URI may get devices. A query string or fragment makes the
-            // comparison fail and the request is denied.
-            if (!string.Equals(args.Uri, CallMediaOrigin + "index.html", StringComparison.Ordinal) ||
-                (permission != CoreWebView2PermissionKind.Microphone &&
-                 permission != CoreWebView2PermissionKind.Camera))
-            {
-                args.State = CoreWebView2PermissionState.Deny;
-                return;
-            }
-
-            // The microphone is granted for any call, the camera only while the current call is a
-            // video call.
-            args.State = permission == CoreWebView2PermissionKind.Microphone ||
-                App.CallCoordinator.Current?.Type == CallType.Video
-                ? CoreWebView2PermissionState.Allow
-                : CoreWebView2PermissionState.Deny;
-        };
-        CallMediaWebView.Source = new Uri(CallMediaOrigin + "index.html");
     }
 
     private async void HandleCallMediaMessage(
@@ -305,8 +276,8 @@ public sealed partial class MainWindow : Window
 
     private void HookDirectFiles()
     {
-        ConversationPanel.SendFileRequested += SendDirectFile;
-        ContactSidebar.SendFileRequested += SendDirectFile;
+        ConversationPanel.SendFileRequested += (_, recipient) => PickAndSendFileAsync(recipient);
+        ContactSidebar.SendFileRequested += (_, recipient) => PickAndSendFileAsync(recipient);
         App.CallSignalingService.FileOffered += OnFileOffered;
         Closed += (_, _) =>
         {
@@ -442,7 +413,9 @@ public sealed partial class MainWindow : Window
             {
                 try
                 {
-                    var created = await CreateGroupChatAsync();
+                    // Only one ContentDialog may be open at a time, so the list closes first.
+                    dialog.Hide();
+                    if (await CreateGroupAsync() is not { } created) return;
                     if (!closed)
                     {
                         panel.SetGroups(await App.GroupChatService.ListAsync());
@@ -791,6 +764,12 @@ public sealed partial class MainWindow : Window
             App.CallCoordinator.StartAsync(contact, CallType.Video));
         ApplicationMenu.AboutRequested += async (_, _) =>
             await ShowMessageAsync("About Synenor", "Synenor for Windows");
+        ApplicationMenu.EditProfileRequested += (_, _) => EditProfileAsync();
+        ApplicationMenu.SettingsRequested += (_, _) => ShowProfileAndPrivacyAsync();
+        ApplicationMenu.AddContactRequested += (_, _) => ShowAddContactDialog();
+        ApplicationMenu.FindPeopleRequested += (_, _) => FindPeopleAsync();
+        ApplicationMenu.ContactRequestsRequested += (sender, _) => OnContactRequestsClick(sender!, new RoutedEventArgs());
+        ApplicationMenu.BlockedContactsRequested += (sender, _) => OnBlockedContactsClick(sender!, new RoutedEventArgs());
     }
 
     private async Task WithSelectedContactAsync(Func<Guid, Task> action)
@@ -914,7 +893,10 @@ public sealed partial class MainWindow : Window
         bool CanManage,
         int MemberCount,
         int UnreadCount,
-        bool UnreadMention);
+        bool UnreadMention)
+    {
+        internal GroupChat(Guid id, string name) : this(id, name, null, default, false, 0, 0, false) { }
+    }
 
     private sealed record GroupChatMessage(
         Guid Id,
@@ -999,6 +981,8 @@ public sealed partial class MainWindow : Window
         else
         {
             App.CallTones.PlayIncoming();
+            // A ringing call brings back a window hidden to the background.
+            App.LifecycleService.ShowMainWindow();
         }
 
         // The answered tone plays only on the change into Connected for a given call, not on every

@@ -1,5 +1,3 @@
-using Microsoft.UI.Dispatching;
-
 namespace Synenor.Desktop.Calling;
 
 public sealed class CallCoordinator

@@ -10,6 +10,8 @@ public sealed record DirectFileOffer(
     string FileName,
     long Length);
 
+public sealed record DirectFileSession(DirectFileOffer Offer);
+
 /// <summary>
 /// Holds at most one hub connection. _gate serializes StartAsync and StopAsync so overlapping calls
 /// never build two connections. Hub events come from SignalR callbacks, which need not run on the
@@ -209,6 +211,18 @@ public sealed class CallSignalingService : IAsyncDisposable
 
     public Task OfferFileAsync(Guid id, Guid recipient, string name, long size) =>
         GetConnectedHub().InvokeAsync("OfferFile", id, recipient, name, size);
+
+    /// <summary>
+    /// Offers a file under a new transfer id, as this account, and returns the offer for the
+    /// transfer window.
+    /// </summary>
+    public async Task<DirectFileSession> StartFileAsync(Guid recipient, string name, string contentType, long size, CancellationToken ct)
+    {
+        var user = _session.CurrentUser;
+        var offer = new DirectFileOffer(Guid.NewGuid(), user?.Id ?? Guid.Empty, user?.DisplayName ?? "", recipient, name, size);
+        await GetConnectedHub().InvokeAsync("OfferFile", offer.Id, recipient, name, size, ct);
+        return new DirectFileSession(offer);
+    }
 
     public Task RespondToFileAsync(Guid id, bool accept) =>
         GetConnectedHub().InvokeAsync("RespondToFile", id, accept);

@@ -21,6 +21,7 @@ internal sealed partial class DirectFileWindow : Window
     private readonly Button _close = new() { Content = "Decline file" };
     private readonly Queue<object> _signals = new();
     private readonly CancellationTokenSource _lifetime = new();
+    private readonly TaskCompletionSource _whenClosed = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly DirectFileOffer _offer;
     private readonly DispatcherTimer _timeout = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly bool _sending;
@@ -75,6 +76,8 @@ internal sealed partial class DirectFileWindow : Window
         _timeout.Start();
         Announce(_sending ? "Waiting for the recipient to accept." : "Accept to save this file in Synenor Received Files.");
     }
+
+    public Task WhenClosed => _whenClosed.Task;
 
     public async Task OfferAsync()
     {
@@ -371,7 +374,7 @@ internal sealed partial class DirectFileWindow : Window
             if (_approved || _sending)
                 await _hub.FinishFileAsync(_offer.Id);
             else
-                await _hub.RespondToFileAsync(_offer.Id, accepted: false);
+                await _hub.RespondToFileAsync(_offer.Id, accept: false);
         }
         catch
         {
@@ -403,6 +406,7 @@ internal sealed partial class DirectFileWindow : Window
         _hub.FileClosed -= OnRemoteClosed;
         _hub.ConnectionChanged -= OnConnectionChanged;
         CleanUpFile();
+        _whenClosed.TrySetResult();
         // An ended transfer has already been released, or did not need releasing.
         if (!_ended)
             await ReleaseOfferAsync();

@@ -3,8 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.Windows.ApplicationModel.Resources;
-using Windows.Media.Capture;
 
 namespace Synenor.Desktop.Calling;
 

@@ -15,4 +15,13 @@ public sealed class AuthenticatedUser
     public string? MoodMessage { get; set; }
     public string? AvatarUrl { get; set; }
     public DateTimeOffset CreatedAt { get; set; }
+    public string? FirstName { get; set; }
+    public string? LastName { get; set; }
+    public string? Bio { get; set; }
+    public string? PresenceVisibilityAudience { get; set; }
+    public string? FollowingMeAudience { get; set; }
+    public string? FindMeAudience { get; set; }
+    public string? ContactRequestAudience { get; set; }
+    public bool ShowDeliveryReceipts { get; set; }
+    public bool ShowReadReceipts { get; set; }
 }

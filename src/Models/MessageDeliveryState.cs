@@ -2,8 +2,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Timers;
 
-using WinRT.Interop;
-using Windows.Storage.Pickers;
 
 namespace Synenor.Desktop.Models;
 

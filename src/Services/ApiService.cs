@@ -32,6 +32,11 @@ public sealed class ApiService
         };
     }
 
+    /// <summary>
+    /// The shared client, for callers that build their own requests. It carries no bearer header.
+    /// </summary>
+    public HttpClient HttpClient => _httpClient;
+
     public async Task<HttpResponseMessage> PostAsync<T>(
         string requestUri,
         T body,
@@ -84,6 +89,48 @@ public sealed class ApiService
         using var request = new HttpRequestMessage(HttpMethod.Delete, requestUri);
 
         AddAuthorizationHeader(request, authenticated);
+
+        return await _httpClient.SendAsync(request, cancellationToken);
+    }
+
+    public Task<HttpResponseMessage> CreateGroupAsync(CreateGroupChatRequest request) =>
+        PostAsync("api/groups", request, authenticated: true);
+
+    public Task<HttpResponseMessage> GetGroupAsync(Guid groupId) =>
+        GetAsync($"api/groups/{groupId}", authenticated: true);
+
+    public Task<HttpResponseMessage> UpdateGroupAsync(Guid groupId, UpdateGroupChatRequest request) =>
+        PutAsync($"api/groups/{groupId}", request, authenticated: true);
+
+    /// <summary>
+    /// The owner deletes the group; any other member leaves it.
+    /// </summary>
+    public Task<HttpResponseMessage> DeleteGroupAsync(Guid groupId) =>
+        DeleteAsync($"api/groups/{groupId}", authenticated: true);
+
+    public Task<HttpResponseMessage> AddGroupMemberAsync(Guid groupId, AddGroupMemberRequest request) =>
+        PostAsync($"api/groups/{groupId}/members", request, authenticated: true);
+
+    public Task<HttpResponseMessage> SendGroupMessageAsync(Guid groupId, SendGroupChatMessageRequest request) =>
+        PostAsync($"api/groups/{groupId}/messages", request, authenticated: true);
+
+    /// <summary>
+    /// Uploads the file as the multipart part "file". A blank content type is sent as
+    /// application/octet-stream.
+    /// </summary>
+    public async Task<HttpResponseMessage> SendGroupAttachmentAsync(
+        Guid groupId,
+        string fileName,
+        string contentType,
+        byte[] content,
+        CancellationToken cancellationToken = default)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, $"api/groups/{groupId}/attachments");
+        var file = new ByteArrayContent(content);
+        file.Headers.ContentType = new MediaTypeHeaderValue(
+            string.IsNullOrWhiteSpace(contentType) ? "application/octet-stream" : contentType);
+        request.Content = new MultipartFormDataContent { { file, "file", fileName } };
+        AddAuthorizationHeader(request, true);
 
         return await _httpClient.SendAsync(request, cancellationToken);
     }

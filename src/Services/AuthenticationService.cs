@@ -16,6 +16,11 @@ public sealed class AuthenticationService
     }
 
     /// <summary>
+    /// The API's shared client. Requests sent through it carry no bearer header.
+    /// </summary>
+    public HttpClient HttpClient => _apiService.HttpClient;
+
+    /// <summary>
     /// Bad input and network failures never escape as exceptions. Each path returns a SignInResult
     /// with a user-facing message.
     /// </summary>

@@ -11,6 +11,11 @@ namespace Synenor.Desktop.Services;
 /// </summary>
 public sealed class PeopleSearchService
 {
+    /// <summary>
+    /// The number of people the server returns on a full page.
+    /// </summary>
+    public const int PageSize = 20;
+
     private readonly ApiService _apiService;
 
     public PeopleSearchService(ApiService apiService)
@@ -45,6 +50,17 @@ public sealed class PeopleSearchService
         return await response.Content.ReadFromJsonAsync<PeopleSearchResponse>(cancellationToken) ?? new PeopleSearchResponse();
     }
 
+    /// <summary>
+    /// Reads one person's profile by username. Non-success statuses throw, as in SearchAsync.
+    /// </summary>
+    public async Task<PeopleSearchResult> GetPersonAsync(string username, CancellationToken cancellationToken = default)
+    {
+        using var response = await _apiService.GetAsync($"api/people/{Uri.EscapeDataString(username)}", true, cancellationToken);
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<PeopleSearchResult>(cancellationToken)
+               ?? throw new InvalidOperationException("Synenor received an empty profile.");
+    }
+
     private static void AddParameter(List<string> parameters, string name, string? value)
     {
         if (string.IsNullOrWhiteSpace(value))
@@ -61,6 +77,7 @@ public sealed class PeopleSearchResponse
     public List<PeopleSearchResult> Results { get; set; } = new();
     public int Page { get; set; }
     public int PageSize { get; set; }
+    public int TotalCount { get; set; }
 }
 
 public sealed class PeopleSearchResult

@@ -107,7 +107,7 @@ public sealed class PresenceService : IAsyncDisposable
     private HubConnection BuildConnection()
     {
         var connection = new HubConnectionBuilder()
-            .WithUrl("https://api.messenger.example/hubs/presence", options =>
+            .WithUrl(new Uri(new Uri(Environment.GetEnvironmentVariable("SYNENOR_API_URL") ?? "https://api.messenger.example/"), "/hubs/presence"), options =>
             {
                 // The token is read from the session on every negotiate, including automatic
                 // reconnects, so a refreshed token is picked up without rebuilding.

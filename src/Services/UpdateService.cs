@@ -11,7 +11,8 @@ namespace Synenor.Desktop.Services;
 /// </summary>
 public sealed class UpdateService
 {
-    private const string UpdateInfoUrl = "https://api.messenger.example/downloads/latest.json";
+    private static readonly Uri UpdateServerUri = new(Environment.GetEnvironmentVariable("SYNENOR_API_URL") ?? "https://api.messenger.example/");
+    private static readonly Uri UpdateInfoUrl = new(UpdateServerUri, "/downloads/latest.json");
 
     private static readonly HttpClient HttpClient = new() { Timeout = TimeSpan.FromSeconds(10) };
 
@@ -38,7 +39,7 @@ public sealed class UpdateService
             // Only ever point the user at our own host
             if (!Uri.TryCreate(info.InstallerUrl, UriKind.Absolute, out Uri? uri)
                 || uri.Scheme != Uri.UriSchemeHttps
-                || !string.Equals(uri.Host, "api.messenger.example", StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(uri.Host, UpdateServerUri.Host, StringComparison.OrdinalIgnoreCase)
                 || !uri.AbsolutePath.StartsWith("/downloads/", StringComparison.Ordinal))
             {
                 return null;

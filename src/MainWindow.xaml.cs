@@ -421,6 +421,9 @@ public sealed partial class MainWindow : Window
                         panel.SetGroups(await App.GroupChatService.ListAsync());
                         panel.FocusGroup(created.Id);
                     }
+
+                    // The list has closed, so the new group opens on its own.
+                    await OpenGroupChatAsync(created);
                 }
                 catch (Exception exception)
                 {
@@ -454,7 +457,15 @@ public sealed partial class MainWindow : Window
                 // The list dialog is hidden first, because only one ContentDialog may be open at a
                 // time.
                 dialog.Hide();
-                await OpenGroupChatAsync(group);
+                try
+                {
+                    await OpenGroupChatAsync(group);
+                }
+                catch (Exception exception)
+                {
+                    // A failed rename or delete throws out of the group dialog.
+                    await ShowMessageAsync("Group chats", exception.Message);
+                }
             };
             await RefreshAsync();
             if (!closed)

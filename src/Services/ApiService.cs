@@ -127,7 +127,7 @@ public sealed class ApiService
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, $"api/groups/{groupId}/attachments");
         var file = new ByteArrayContent(content);
-        file.Headers.ContentType = new MediaTypeHeaderValue(
+        file.Headers.ContentType = MediaTypeHeaderValue.Parse(
             string.IsNullOrWhiteSpace(contentType) ? "application/octet-stream" : contentType);
         request.Content = new MultipartFormDataContent { { file, "file", fileName } };
         AddAuthorizationHeader(request, true);

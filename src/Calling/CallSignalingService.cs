@@ -220,7 +220,7 @@ public sealed class CallSignalingService : IAsyncDisposable
     {
         var user = _session.CurrentUser;
         var offer = new DirectFileOffer(Guid.NewGuid(), user?.Id ?? Guid.Empty, user?.DisplayName ?? "", recipient, name, size);
-        await GetConnectedHub().InvokeAsync("OfferFile", offer.Id, recipient, name, size, ct);
+        await OfferFileAsync(offer.Id, recipient, name, size);
         return new DirectFileSession(offer);
     }
 

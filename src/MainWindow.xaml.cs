@@ -431,14 +431,14 @@ public sealed partial class MainWindow : Window
                 }
             };
 
-            async Task RefreshAsync(Action<IReadOnlyList<GroupChat>>? onSuccess = null)
+            async Task RefreshAsync(Action<int>? onSuccess = null)
             {
                 try
                 {
                     var groups = await App.GroupChatService.ListAsync();
                     if (closed) return;
-                    panel.SetGroups(groups);
-                    onSuccess?.Invoke(groups);
+                    var shown = panel.SetGroups(groups);
+                    onSuccess?.Invoke(shown);
                 }
                 catch (Exception exception)
                 {
@@ -449,8 +449,11 @@ public sealed partial class MainWindow : Window
             panel.RefreshRequested += async (_, _) => await RefreshAsync();
             panel.SearchRequested += async (_, _) =>
             {
-                await RefreshAsync(groups =>
-                    panel.SetStatus("Search complete", $"{groups.Count} matching groups loaded."));
+                await RefreshAsync(shown =>
+                {
+                    // An empty result keeps the panel's own "no group chat matches" status.
+                    if (shown > 0) panel.SetStatus("Search complete", $"{shown} matching groups loaded.");
+                });
             };
             panel.OpenRequested += async (_, group) =>
             {
@@ -522,7 +525,7 @@ public sealed partial class MainWindow : Window
         var messageText = new TextBox { Header = "Message", AcceptsReturn = true, Height = 112 };
         var memberCount = new TextBlock { Opacity = .72 };
         var error = new TextBlock { Foreground = new SolidColorBrush(Colors.IndianRed), TextWrapping = TextWrapping.Wrap };
-        var messageList = new ListView { ItemsSource = messages, SelectionMode = ListViewSelectionMode.None, MaxHeight = 260 };
+        var messageList = new ListView { ItemsSource = messages, SelectionMode = ListViewSelectionMode.Single, MaxHeight = 260 };
         AutomationProperties.SetName(messageList, $"Messages in {group.Name}");
         var memberList = new ListView { ItemsSource = members, SelectionMode = ListViewSelectionMode.None, MaxHeight = 240 };
         AutomationProperties.SetName(messageText, $"Message {group.Name}");
@@ -532,6 +535,49 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(memberCount);
         panel.Children.Add(new TextBlock { Text = "Messages", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
         panel.Children.Add(messageList);
+        var download = new Button
+        {
+            Content = "Save attachment",
+            IsEnabled = false
+        };
+        AutomationProperties.SetName(download, "Save selected attachment");
+        messageList.SelectionChanged += (_, _) => download.IsEnabled =
+            messageList.SelectedItem is GroupChatMessage { HasAttachment: true };
+        download.Click += async (_, _) =>
+        {
+            error.Text = "";
+            if (messageList.SelectedItem is not GroupChatMessage { HasAttachment: true } message) return;
+            try
+            {
+                var picker = new Windows.Storage.Pickers.FileSavePicker
+                {
+                    SuggestedFileName = Path.GetFileNameWithoutExtension(message.AttachmentFileName)
+                };
+                WinRT.Interop.InitializeWithWindow.Initialize(
+                    picker,
+                    WinRT.Interop.WindowNative.GetWindowHandle(this));
+                // GetExtension gives "" or "." when there is none; both fall back to ".bin", e.g.
+                // "report" saves as .bin and "a.pdf" as .pdf.
+                var extension = Path.GetExtension(message.AttachmentFileName) ?? "";
+                picker.FileTypeChoices.Add("Attachment", new List<string>
+                {
+                    extension.Length > 1 ? extension : ".bin"
+                });
+                if (await picker.PickSaveFileAsync() is not { } saved) return;
+                using var response = await App.ApiService.GetAsync(
+                    $"api/groups/{group.Id}/messages/{message.Id}/attachment", true, CancellationToken.None);
+                // An error status throws here, before anything is written.
+                response.EnsureSuccessStatusCode();
+                // The whole attachment is buffered in memory before writing.
+                var bytes = await response.Content.ReadAsByteArrayAsync();
+                await Windows.Storage.FileIO.WriteBytesAsync(saved, bytes);
+            }
+            catch (Exception exception)
+            {
+                error.Text = exception.Message;
+            }
+        };
+        panel.Children.Add(download);
         panel.Children.Add(new TextBlock { Text = "Members", FontWeight = Microsoft.UI.Text.FontWeights.SemiBold });
         panel.Children.Add(memberList);
         panel.Children.Add(messageText);
@@ -645,8 +691,11 @@ public sealed partial class MainWindow : Window
         {
             using var response = await App.ApiClient.GetGroupAsync(group.Id);
             var detail = await ReadGroupResponseAsync<GroupChatDetail>(response);
+            // The selection is put back on the same message, so a poll keeps the attachment chosen.
+            var selected = messageList.SelectedItem;
             messages.Clear();
             foreach (var item in detail.Messages) messages.Add(item);
+            messageList.SelectedItem = selected;
             members.Clear();
             foreach (var item in detail.Members) members.Add(item);
             memberCount.Text = $"{members.Count} members";
@@ -682,7 +731,7 @@ public sealed partial class MainWindow : Window
             }
         };
         dialog.PrimaryButtonText = group.CanManage ? "Rename" : null;
-        dialog.SecondaryButtonText = group.CanManage ? "Delete group" : null;
+        dialog.SecondaryButtonText = group.CanManage ? "Delete group" : "Leave group";
         var result = await dialog.ShowAsync();
         if (result == ContentDialogResult.Primary)
         {
@@ -707,14 +756,14 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        // Delete is only sent when the user can manage the group; a failed delete throws to the
-        // caller.
-        if (group.CanManage && result == ContentDialogResult.Secondary)
+        // A manager deletes the group and a member leaves it; a failure throws to the caller.
+        if (result == ContentDialogResult.Secondary)
         {
             using var response = await App.ApiClient.DeleteGroupAsync(group.Id);
             if (!response.IsSuccessStatusCode)
             {
-                throw new InvalidOperationException("Synenor could not delete the group.");
+                throw new InvalidOperationException(
+                    $"Synenor could not {(group.CanManage ? "delete" : "leave")} the group.");
             }
         }
     }

@@ -773,6 +773,19 @@ public static class StubServer
             .WithMetadata(new RequestSizeLimitAttribute(MaxUploadRequestBytes))
             .WithFormOptions(multipartBodyLengthLimit: MaxUploadRequestBytes);
 
+        app.MapGet("/api/groups/{id:guid}/messages/{messageId:guid}/attachment",
+            (HttpContext context, Guid id, Guid messageId, Store store) =>
+            {
+                lock (store.Gate)
+                {
+                    var message = store.GroupFor(id, Me(context))?.Messages
+                        .FirstOrDefault(m => m.Id == messageId && m.AttachmentBytes is not null);
+                    return message is null
+                        ? GroupError(404, "That attachment was not found.")
+                        : Results.File(message.AttachmentBytes!, message.ContentType, message.AttachmentFileName);
+                }
+            });
+
         app.MapPost("/api/groups/messages/{messageId:guid}/read", (HttpContext context, Guid messageId, Store store) =>
         {
             var me = Me(context);

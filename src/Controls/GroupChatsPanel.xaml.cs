@@ -25,9 +25,9 @@ public sealed partial class GroupChatsPanel : UserControl
 
     /// <summary>
     /// Shows the groups whose name contains the search text, ignoring case, with their unread
-    /// state.
+    /// state, and returns how many it shows.
     /// </summary>
-    internal void SetGroups(IReadOnlyList<MainWindow.GroupChat> groups)
+    internal int SetGroups(IReadOnlyList<MainWindow.GroupChat> groups)
     {
         _groups = groups;
         var search = SearchTextBox.Text.Trim();
@@ -39,6 +39,8 @@ public sealed partial class GroupChatsPanel : UserControl
         {
             SetStatus("No group chats", search.Length == 0 ? "You are not in any group chat yet." : "No group chat matches your search.");
         }
+
+        return GroupList.Items.Count;
     }
 
     public void FocusGroup(Guid groupId)

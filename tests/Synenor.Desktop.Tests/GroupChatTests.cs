@@ -86,11 +86,13 @@ public sealed class GroupChatTests
     }
 
     [Fact]
-    public async Task AttachmentsAreSentUpToTenMegabytes()
+    public async Task AttachmentsAreSentUpToTenMegabytesAndSavedByMembersOnly()
     {
         await using var host = await StubHost.StartAsync();
         var ann = await host.SignInAsync("ann", connect: false);
-        var group = await ReadAsync<GroupSummary>(ann.Api.CreateGroupAsync(new CreateGroupChatRequest { Name = "Files" }));
+        var ben = await host.SignInAsync("ben", connect: false);
+        var cai = await host.SignInAsync("cai", connect: false);
+        var group = await ReadAsync<GroupSummary>(ann.Api.PostAsync("api/groups/", new { name = "Files", memberIds = new[] { ben.Id } }, true));
 
         var sent = await ReadAsync<Message>(ann.Api.SendGroupAttachmentAsync(group.Id, "notes.txt", "", [1, 2, 3]));
         using var tooLarge = await ann.Api.SendGroupAttachmentAsync(group.Id, "big.bin", "application/octet-stream", new byte[10 * 1024 * 1024 + 1]);
@@ -98,6 +100,14 @@ public sealed class GroupChatTests
         Assert.Equal(("notes.txt", 3L, true), (sent.AttachmentFileName, sent.AttachmentSize, sent.HasAttachment));
         Assert.Equal(HttpStatusCode.RequestEntityTooLarge, tooLarge.StatusCode);
         Assert.Single((await ReadAsync<Detail>(ann.Api.GetGroupAsync(group.Id))).Messages);
+
+        var route = $"api/groups/{group.Id}/messages/{sent.Id}/attachment";
+        using var saved = await ben.Api.GetAsync(route, true, CancellationToken.None);
+        saved.EnsureSuccessStatusCode();
+        Assert.Equal([1, 2, 3], await saved.Content.ReadAsByteArrayAsync());
+        Assert.Equal("application/octet-stream", saved.Content.Headers.ContentType?.MediaType);
+        using var outsider = await cai.Api.GetAsync(route, true, CancellationToken.None);
+        Assert.Equal(HttpStatusCode.NotFound, outsider.StatusCode);
     }
 
     [Fact]

@@ -3,6 +3,8 @@ using System.Security.Claims;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;
+using Microsoft.AspNetCore.StaticFiles;
+using Microsoft.Extensions.FileProviders;
 
 namespace Synenor.Stubs;
 
@@ -22,6 +24,21 @@ public static class StubServer
 
         var app = builder.Build();
         app.UseWebSockets();
+        // A newer build's .appinstaller and package, put in the folder that Update:Folder names,
+        // are served under /downloads/, where latest.json points the update check.
+        if (app.Configuration["Update:Folder"] is { } updateFolder)
+        {
+            var types = new FileExtensionContentTypeProvider();
+            types.Mappings[".appinstaller"] = "application/appinstaller";
+            types.Mappings[".msix"] = "application/msix";
+            app.UseStaticFiles(new StaticFileOptions
+            {
+                FileProvider = new PhysicalFileProvider(Path.GetFullPath(updateFolder)),
+                RequestPath = "/downloads",
+                ContentTypeProvider = types
+            });
+        }
+
         app.Use(async (context, next) =>
         {
             if (NeedsToken(context.Request.Path))

@@ -110,6 +110,12 @@ public static class StubServer
     private static IResult GroupError(int status, string message) =>
         Results.Json(new { error = message }, statusCode: status);
 
+    /// <summary>The refusal for a trimmed group name that is empty or too long, else null.</summary>
+    private static IResult? GroupNameError(string name) =>
+        name.Length == 0 ? GroupError(400, "Enter a group name.")
+        : name.Length > 100 ? GroupError(400, "Group name cannot be longer than 100 characters.")
+        : null;
+
     private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
 
     // ---- Authentication and account ----
@@ -578,14 +584,9 @@ public static class StubServer
         {
             var me = Me(context);
             var name = (body.Name ?? "").Trim();
-            if (name.Length == 0)
+            if (GroupNameError(name) is { } nameError)
             {
-                return GroupError(400, "Enter a group name.");
-            }
-
-            if (name.Length > 100)
-            {
-                return GroupError(400, "Group name cannot be longer than 100 characters.");
+                return nameError;
             }
 
             var memberIds = (body.MemberIds ?? []).Distinct().ToList();
@@ -646,14 +647,9 @@ public static class StubServer
                 }
 
                 var name = (body.Name ?? "").Trim();
-                if (name.Length == 0)
+                if (GroupNameError(name) is { } nameError)
                 {
-                    return GroupError(400, "Enter a group name.");
-                }
-
-                if (name.Length > 100)
-                {
-                    return GroupError(400, "Group name cannot be longer than 100 characters.");
+                    return nameError;
                 }
 
                 group.Name = name;

@@ -321,14 +321,23 @@ public sealed partial class MainWindow : Window
         return;
     }
 
-    var response = await App.AuthenticationService.HttpClient.PutAsJsonAsync(
-        "api/profile",
-        new
-        {
-            firstName = firstName.Text,
-            lastName = lastName.Text,
-            bio = bio.Text
-        });
+    HttpResponseMessage response;
+
+    try
+    {
+        response = await App.AuthenticationService.HttpClient.PutAsJsonAsync(
+            "api/profile",
+            new
+            {
+                firstName = firstName.Text,
+                lastName = lastName.Text,
+                bio = bio.Text
+            });
+    }
+    catch
+    {
+        return;
+    }
 
     if (!response.IsSuccessStatusCode)
     {
@@ -368,8 +377,9 @@ public sealed partial class MainWindow : Window
         {
             var response = await App.AuthenticationService.HttpClient.PostAsJsonAsync("contact-requests", new { email = email.Text.Trim() });
             if (response.IsSuccessStatusCode) await ContactSidebar.ViewModel.LoadAsync();
+            else await ShowMessageAsync("Add Contact", "Synenor could not send the request.");
         }
-        catch { }
+        catch { await ShowMessageAsync("Add Contact", "Synenor could not reach the server."); }
     }
 
     private async void ApplicationMenu_FindPeopleRequested(
@@ -396,6 +406,9 @@ public sealed partial class MainWindow : Window
             CloseButtonText = "Cancel",
             Content = body
         };
+        // Hide only starts closing; a group dialog opens once Closed has fired.
+        var whenClosed = new TaskCompletionSource();
+        dialog.Closed += (_, _) => whenClosed.TrySetResult();
 
         void updateDialogSize()
         {
@@ -411,17 +424,30 @@ public sealed partial class MainWindow : Window
         search.TextChanged += async (_, _) =>
         {
             if (search.Text.Trim().Length < 2) { people.ItemsSource = null; return; }
+            var query = search.Text;
             try
             {
-                var response = await App.AuthenticationService.HttpClient.GetAsync("api/contacts/search?q=" + Uri.EscapeDataString(search.Text));
-                if (response.IsSuccessStatusCode) people.ItemsSource = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("people").EnumerateArray().Select(p => new { Name = p.GetProperty("firstName").GetString() + " " + p.GetProperty("lastName").GetString(), Email = p.GetProperty("email").GetString(), Id = p.GetProperty("id").GetString() }).ToList();
+                var response = await App.AuthenticationService.HttpClient.GetAsync("api/contacts/search?q=" + Uri.EscapeDataString(query));
+                // A reply for text that has since changed is dropped, so it cannot overwrite a newer one.
+                if (response.IsSuccessStatusCode && query == search.Text) people.ItemsSource = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("people").EnumerateArray().Select(p => new { Name = p.GetProperty("firstName").GetString() + " " + p.GetProperty("lastName").GetString(), Email = p.GetProperty("email").GetString(), Id = p.GetProperty("id").GetString() }).ToList();
             }
             catch { }
         };
 
-        using var loadExistingGroupsResponse =
-            await App.AuthenticationService.HttpClient.GetAsync(
-                "api/group-chats");
+        HttpResponseMessage loadExistingGroupsResponse;
+        try
+        {
+            loadExistingGroupsResponse =
+                await App.AuthenticationService.HttpClient.GetAsync(
+                    "api/group-chats");
+        }
+        catch
+        {
+            await ShowMessageAsync("Chat Center", "Synenor could not reach the server.");
+            return;
+        }
+
+        using var existingGroupsResponse = loadExistingGroupsResponse;
 
         if (loadExistingGroupsResponse.IsSuccessStatusCode)
         {
@@ -445,8 +471,10 @@ public sealed partial class MainWindow : Window
                 }
 
                 dialog.Hide();
+                await whenClosed.Task;
 
-                await OpenGroupChatAsync(group);
+                try { await OpenGroupChatAsync(group); }
+                catch (Exception ex) { await ShowMessageAsync("Group chats", ex.Message); }
             }
 
             existingGroups.SelectionChanged += async (_, e) =>
@@ -483,7 +511,7 @@ public sealed partial class MainWindow : Window
                 }
             }
         }
-        catch { }
+        catch (Exception ex) { await ShowMessageAsync("Chat Center", ex.Message); }
     }
 
     private async void ApplicationMenu_ContactRequestsRequested(
@@ -518,8 +546,9 @@ public sealed partial class MainWindow : Window
                     var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
                     var accept = new Button { Content = "Accept" };
                     var deny = new Button { Content = "Deny" };
-                    accept.Click += async (_, _) => { await App.AuthenticationService.HttpClient.PostAsync($"contact-requests/{request.GetProperty("id").GetString()}/accept", null); await ContactSidebar.ViewModel.LoadAsync(); };
-                    deny.Click += async (_, _) => { await App.AuthenticationService.HttpClient.PostAsync($"contact-requests/{request.GetProperty("id").GetString()}/reject", null); await ContactSidebar.ViewModel.LoadAsync(); };
+                    // A handled request's row goes; a failed one stays, so it can be tried again.
+                    accept.Click += async (_, _) => { try { using var answer = await App.AuthenticationService.HttpClient.PostAsync($"contact-requests/{request.GetProperty("id").GetString()}/accept", null); if (!answer.IsSuccessStatusCode) return; panel.Children.Remove(row); await ContactSidebar.ViewModel.LoadAsync(); } catch { } };
+                    deny.Click += async (_, _) => { try { using var answer = await App.AuthenticationService.HttpClient.PostAsync($"contact-requests/{request.GetProperty("id").GetString()}/reject", null); if (!answer.IsSuccessStatusCode) return; panel.Children.Remove(row); await ContactSidebar.ViewModel.LoadAsync(); } catch { } };
                     buttons.Children.Add(deny);
                     buttons.Children.Add(accept);
                     Grid.SetColumn(buttons, 1);
@@ -566,8 +595,12 @@ public sealed partial class MainWindow : Window
                 var unblock = new Button { Content = "Unblock", VerticalAlignment = VerticalAlignment.Center };
                 unblock.Click += async (_, _) =>
                 {
-                    var result = await _contactService.UnblockUserAsync(person.UserProfileId);
-                    if (result.Succeeded) await ContactSidebar.ViewModel.LoadAsync();
+                    try
+                    {
+                        var result = await _contactService.UnblockUserAsync(person.UserProfileId);
+                        if (result.Succeeded) await ContactSidebar.ViewModel.LoadAsync();
+                    }
+                    catch { }
                 };
                 Grid.SetColumn(unblock, 1);
                 row.Children.Add(unblock);

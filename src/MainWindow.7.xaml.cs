@@ -41,16 +41,20 @@ public sealed partial class MainWindow : Window
             panel.Children.Add(aboutVisibility); panel.Children.Add(countryVisibility); panel.Children.Add(languagesVisibility); panel.Children.Add(interestsVisibility);
             var scroller = new ScrollViewer { Content = panel, MaxHeight = 480, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             var dialog = new ContentDialog { Title = "Profile and privacy settings", Content = scroller, PrimaryButtonText = "Save", CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Primary, XamlRoot = RootGrid.XamlRoot };
-            dialog.PrimaryButtonClick += async (_, _) =>
+            dialog.PrimaryButtonClick += async (_, args) =>
             {
-                // Any non-letter skips the save, spaces included, since trimming happens later; an
-                // empty field passes and sends an empty code.
-                if (country.Text.Any(c => !char.IsLetter(c))) return;
+                // Any non-letter skips the save and keeps the dialog open, spaces included, since
+                // trimming happens later; an empty field passes and sends an empty code.
+                if (country.Text.Any(c => !char.IsLetter(c))) { args.Cancel = true; return; }
                 // Photo visibility is not edited here, so the loaded value, or Everyone, is sent
                 // back unchanged.
                 var request = new { countryCode = country.Text.Trim(), languages = languages.Text.Trim(), interests = interests.Text.Trim(), isDiscoverableByUsername = usernameDiscovery.IsChecked == true, isDiscoverableByProfile = profileDiscovery.IsChecked == true, aboutVisibility = Mode(aboutVisibility), countryVisibility = Mode(countryVisibility), languagesVisibility = Mode(languagesVisibility), interestsVisibility = Mode(interestsVisibility), profilePhotoVisibility = S("profilePhotoVisibility", "Everyone") };
-                using var save = await App.ApiService.PutAsync("api/account/me/profile-privacy", request, true);
-                if (!save.IsSuccessStatusCode) await ShowMessageAsync("Settings", "Profile and privacy could not be saved.");
+                try
+                {
+                    using var save = await App.ApiService.PutAsync("api/account/me/profile-privacy", request, true);
+                    if (!save.IsSuccessStatusCode) await ShowMessageAsync("Settings", "Profile and privacy could not be saved.");
+                }
+                catch (Exception ex) { await ShowMessageAsync("Settings error", ex.Message); }
             };
             await dialog.ShowAsync();
         }

@@ -406,15 +406,17 @@ public sealed partial class MainWindow : Window
 
             var dialog = NewGroupDialog("Group chats", panel);
             var closed = false;
+            var whenClosed = new TaskCompletionSource();
             // Asynchronous callbacks check this flag so they never update the panel after the
-            // dialog has gone.
-            dialog.Closed += (_, _) => closed = true;
+            // dialog has gone. Hide only starts closing, so the next dialog waits for Closed.
+            dialog.Closed += (_, _) => { closed = true; whenClosed.TrySetResult(); };
             panel.NewGroupRequested += async (_, _) =>
             {
                 try
                 {
                     // Only one ContentDialog may be open at a time, so the list closes first.
                     dialog.Hide();
+                    await whenClosed.Task;
                     if (await CreateGroupAsync() is not { } created) return;
                     if (!closed)
                     {
@@ -462,6 +464,7 @@ public sealed partial class MainWindow : Window
                 dialog.Hide();
                 try
                 {
+                    await whenClosed.Task;
                     await OpenGroupChatAsync(group);
                 }
                 catch (Exception exception)
@@ -491,7 +494,7 @@ public sealed partial class MainWindow : Window
         CloseButtonText = "Close"
     };
 
-    private async Task<GroupChat> CreateGroupChatAsync()
+    private async Task<GroupChat?> CreateGroupChatAsync()
     {
         var name = new TextBox { Header = "Group name" };
         var description = new TextBox { Header = "Description", AcceptsReturn = true, Height = 96 };
@@ -504,9 +507,8 @@ public sealed partial class MainWindow : Window
         dialog.SecondaryButtonText = "Cancel";
         if (await dialog.ShowAsync() != ContentDialogResult.Primary)
         {
-            // Cancelling the dialog surfaces as an exception, so callers never receive a half-made
-            // group.
-            throw new OperationCanceledException();
+            // Cancelling the dialog gives no group, so callers never receive a half-made group.
+            return null;
         }
 
         var request = new CreateGroupChatRequest
@@ -714,13 +716,18 @@ public sealed partial class MainWindow : Window
                 {
                     await Task.Delay(TimeSpan.FromSeconds(3));
                     if (!dialog.IsLoaded) break;
-                    await RefreshGroupDetailsAsync();
-                    if (messages.Count > 0)
+                    try
                     {
-                        // After each poll the newest loaded message is marked read. An empty
-                        // history marks nothing.
-                        await App.GroupChatService.MarkReadAsync(messages[^1].Id, CancellationToken.None);
+                        await RefreshGroupDetailsAsync();
+                        if (messages.Count > 0)
+                        {
+                            // After each poll the newest loaded message is marked read. An empty
+                            // history marks nothing.
+                            await App.GroupChatService.MarkReadAsync(messages[^1].Id, CancellationToken.None);
+                        }
                     }
+                    // A failed poll is shown, and the next one still runs.
+                    catch (Exception exception) when (dialog.IsLoaded) { error.Text = exception.Message; }
                 }
             }
             catch (Exception exception)

@@ -5,6 +5,12 @@ public sealed class CallCoordinator
     private readonly CallSignalingService _signaling;
     private CallSnapshot? _current;
     private bool _starting;
+    /// <summary>
+    /// The context the coordinator was built on (the UI thread in the app). Hub events arrive on
+    /// SignalR threads and are posted to it, so the current call changes, and Changed fires, there.
+    /// </summary>
+    private readonly SynchronizationContext? _context = SynchronizationContext.Current;
+    private int _updates;
 
     public CallSnapshot? Current => _current;
     /// <summary>
@@ -17,26 +23,34 @@ public sealed class CallCoordinator
     public CallCoordinator(CallSignalingService signaling)
     {
         _signaling = signaling;
-        _signaling.Incoming += (_, call) => Apply(call);
-        _signaling.Outgoing += (_, call) => Apply(call);
-        _signaling.Answered += (_, call) => Apply(call);
-        _signaling.Ended += (_, ended) => { if (_current?.CallId == ended.CallId) { _current = null; Changed?.Invoke(this, EventArgs.Empty); } };
+        _signaling.Incoming += (_, call) => Post(() => Apply(call));
+        _signaling.Outgoing += (_, call) => Post(() => Apply(call));
+        _signaling.Answered += (_, call) => Post(() => Apply(call));
+        _signaling.Ended += (_, ended) => Post(() => { if (_current?.CallId == ended.CallId) { _current = null; _updates++; Changed?.Invoke(this, EventArgs.Empty); } });
         // Every connection change triggers a resync. ReconcileAsync returns while disconnected and
         // routes failures to Error, so nothing escapes this async handler.
-        _signaling.ConnectionChanged += async (_, _) => await ReconcileAsync();
+        _signaling.ConnectionChanged += (_, _) => Post(async () => await ReconcileAsync());
+    }
+    private void Post(Action action)
+    {
+        if (_context is null) action(); else _context.Post(_ => action(), null);
     }
     private void Apply(CallSnapshot call)
     {
         // Only takes a call when none is held or the id matches, so a second incoming call is
         // dropped while one is current.
-        if (_current is null || _current.CallId == call.CallId) { _current = call; Changed?.Invoke(this, EventArgs.Empty); }
+        if (_current is null || _current.CallId == call.CallId) { _current = call; _updates++; Changed?.Invoke(this, EventArgs.Empty); }
     }
     private async Task ReconcileAsync()
     {
         if (!_signaling.IsConnected) return;
         try
         {
+            var updates = _updates;
             var actions = await _signaling.GetActiveCallsAsync();
+            // A call taken or ended while the list was on its way is newer than the list, which
+            // is then dropped.
+            if (updates != _updates) return;
             // Keeps the current call if the server still lists its id. Otherwise it takes the
             // first active call, and an empty list clears it. Changed fires even when nothing
             // differs.

@@ -112,7 +112,8 @@ public sealed class ContactService
 
     /// <summary>
     /// A failed response is read as JSON with an "errors" string array, and only its first entry is
-    /// shown. A missing or empty array falls back to the generic message.
+    /// shown. A missing or empty array, or a body that is not JSON, falls back to the generic
+    /// message.
     /// </summary>
     private static async Task<ContactActionResult> ReadActionResultAsync(
         HttpResponseMessage response,
@@ -123,7 +124,9 @@ public sealed class ContactService
             return ContactActionResult.Success();
         }
 
-        var error = await response.Content.ReadFromJsonAsync<ErrorResponse>(cancellationToken);
+        ErrorResponse? error = null;
+        try { error = await response.Content.ReadFromJsonAsync<ErrorResponse>(cancellationToken); }
+        catch (System.Text.Json.JsonException) { }
         var message = error?.Errors is { Count: > 0 }
             ? error.Errors[0]
             : "Synenor could not complete that action.";

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Synenor.Desktop.Calling;
 
 namespace Synenor.Desktop.Tests;
@@ -7,6 +8,7 @@ public sealed class CallTests
     [Fact]
     public async Task AVideoCallIsAnsweredRelaysSignalsAndEndsWithItsReason()
     {
+        await UiThread.Context;
         await using var host = await StubHost.StartAsync();
         var ann = await host.SignInAsync("ann");
         var ben = await host.SignInAsync("ben");
@@ -38,6 +40,7 @@ public sealed class CallTests
     [Fact]
     public async Task DeclineAndCancelEndTheCallForBoth()
     {
+        await UiThread.Context;
         await using var host = await StubHost.StartAsync();
         var ann = await host.SignInAsync("ann");
         var ben = await host.SignInAsync("ben");
@@ -58,6 +61,7 @@ public sealed class CallTests
     [Fact]
     public async Task RefusedOperationsAreRaisedAsErrorsAndLeaveTheCallAsItWas()
     {
+        await UiThread.Context;
         await using var host = await StubHost.StartAsync();
         var ann = await host.SignInAsync("ann");
         var ben = await host.SignInAsync("ben");
@@ -76,5 +80,23 @@ public sealed class CallTests
 
         Assert.Equal(["You can only call your contacts.", "Only the person being called can answer.", "Ben Ode is not available."], errors);
         await Assert.ThrowsAsync<InvalidOperationException>(() => ben.Signaling.AnswerAsync(Guid.NewGuid()));
+    }
+
+    [Fact]
+    public async Task HubMessagesChangeTheCallOnTheThreadThatBuiltTheCoordinator()
+    {
+        await UiThread.Context;
+        await using var host = await StubHost.StartAsync();
+        var ann = await host.SignInAsync("ann");
+        var ben = await host.SignInAsync("ben");
+        var threads = new ConcurrentQueue<int>();
+        ben.Calls.Changed += (_, _) => threads.Enqueue(Environment.CurrentManagedThreadId);
+
+        await ann.Calls.StartAsync(ben.Id, CallType.Voice);
+        await Wait.UntilAsync(() => ben.Calls.Current is not null);
+        await ann.Calls.CancelAsync();
+        await Wait.UntilAsync(() => ben.Calls.Current is null);
+
+        Assert.Equal([UiThread.Context.Id], threads.Distinct());
     }
 }

@@ -83,6 +83,8 @@ public sealed class ContactManagementTests
         Assert.Empty(await ann.Contacts.GetContactsAsync());
         Assert.Empty(await ben.Contacts.GetContactsAsync());
         Assert.Equal("That person is not in your contacts.", (await ann.Contacts.RemoveContactAsync(ben.Id)).ErrorMessage);
+        ann.Session.SetTokens("expired", "expired", 60);
+        Assert.Equal("Synenor could not complete that action.", (await ann.Contacts.RemoveContactAsync(ben.Id)).ErrorMessage);
     }
 
     [Fact]

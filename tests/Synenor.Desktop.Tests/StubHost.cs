@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Builder;
 using Synenor.Desktop.Calling;
 using Synenor.Desktop.Services;
@@ -43,6 +45,9 @@ public sealed class StubHost : IAsyncDisposable
         {
             await account.Presence.StartAsync();
             await account.Signaling.StartAsync();
+            // The server takes a connection in only after its handshake; its first reply shows
+            // that it has, so a call placed next finds this account available.
+            await account.Signaling.GetActiveCallsAsync();
         }
 
         return account;
@@ -112,5 +117,42 @@ public static class Wait
         }
 
         Assert.True(condition());
+    }
+}
+
+/// <summary>
+/// One thread that runs posted work in order, as the app's UI thread does. A test that awaits
+/// Context goes on there, so the services it builds and calls run where App builds and calls them.
+/// </summary>
+public sealed class UiThread : SynchronizationContext
+{
+    private readonly BlockingCollection<(SendOrPostCallback Work, object? State)> _queue = new();
+    private readonly Thread _thread;
+
+    private UiThread()
+    {
+        _thread = new Thread(() =>
+        {
+            SetSynchronizationContext(this);
+            foreach (var (work, state) in _queue.GetConsumingEnumerable()) work(state);
+        }) { IsBackground = true };
+        _thread.Start();
+    }
+
+    public static UiThread Context { get; } = new();
+
+    public int Id => _thread.ManagedThreadId;
+
+    public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+    public Awaiter GetAwaiter() => new(this);
+
+    public readonly struct Awaiter(UiThread ui) : INotifyCompletion
+    {
+        public bool IsCompleted => Current == ui;
+
+        public void OnCompleted(Action continuation) => ui.Post(_ => continuation(), null);
+
+        public void GetResult() { }
     }
 }

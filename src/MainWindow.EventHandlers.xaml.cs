@@ -429,7 +429,7 @@ public sealed partial class MainWindow : Window
             {
                 var response = await App.AuthenticationService.HttpClient.GetAsync("api/contacts/search?q=" + Uri.EscapeDataString(query));
                 // A reply for text that has since changed is dropped, so it cannot overwrite a newer one.
-                if (response.IsSuccessStatusCode && query == search.Text) people.ItemsSource = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("people").EnumerateArray().Select(p => new { Name = p.GetProperty("firstName").GetString() + " " + p.GetProperty("lastName").GetString(), Email = p.GetProperty("email").GetString(), Id = p.GetProperty("id").GetString() }).ToList();
+                if (response.IsSuccessStatusCode && query == search.Text) people.ItemsSource = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("people").EnumerateArray().Select(p => new { Name = p.GetProperty("firstName").GetString() + " " + p.GetProperty("lastName").GetString(), Email = p.GetProperty("email").GetString(), Id = p.GetProperty("id").GetString() }).ToList();
             }
             catch { }
         };
@@ -486,7 +486,7 @@ public sealed partial class MainWindow : Window
 
             existingGroups.KeyDown += async (_, e) =>
             {
-                if (e.Key != Windows.System.VirtualKey.Enter)
+                if (e.Key != VirtualKey.Enter)
                 {
                     return;
                 }
@@ -527,7 +527,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            var requests = System.Text.Json.JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("requests");
+            var requests = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.GetProperty("requests");
             var panel = new StackPanel { Spacing = 12 };
             if (requests.GetArrayLength() == 0)
             {

@@ -97,7 +97,7 @@ public sealed partial class MainWindow : Window
         catch (Exception ex) { await ShowMessageAsync("Group chats", ex.Message); }
     }
 
-    private async System.Threading.Tasks.Task<ContentDialogResult> ShowConfirmAsync(string title, string message, string actionText)
+    private async Task<ContentDialogResult> ShowConfirmAsync(string title, string message, string actionText)
     {
         // Close is the default button, so pressing Enter cancels rather than confirms.
         var dialog = new ContentDialog { XamlRoot = RootGrid.XamlRoot, Title = title, Content = message, PrimaryButtonText = actionText, CloseButtonText = "Cancel", DefaultButton = ContentDialogButton.Close };

@@ -220,7 +220,7 @@ namespace Synenor.Desktop
             // request runs is dropped, not queued.
             var busy = false;
 
-            async System.Threading.Tasks.Task loadPage(int page)
+            async Task loadPage(int page)
             {
                 if (busy)
                 {

@@ -50,7 +50,7 @@ public sealed partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        AppWindow.SetIcon(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "Synenor.ico"));
+        AppWindow.SetIcon(Path.Combine(AppContext.BaseDirectory, "Assets", "Synenor.ico"));
         InitializeCallMedia();
         RegisterNavigationShortcuts();
         _authenticationService = App.AuthenticationService;
@@ -272,7 +272,7 @@ public sealed partial class MainWindow : Window
         });
     }
 
-    private readonly Synenor.Desktop.Services.UpdateService _updateService = new();
+    private readonly UpdateService _updateService = new();
 
     private void HookDirectFiles()
     {
@@ -937,7 +937,7 @@ public sealed partial class MainWindow : Window
         try
         {
             var directory = GetReceivedFilesDirectory();
-            if (!await Windows.System.Launcher.LaunchFolderPathAsync(directory.FullName))
+            if (!await Launcher.LaunchFolderPathAsync(directory.FullName))
             {
                 throw new InvalidOperationException("Windows could not open the Synenor received files folder.");
             }

@@ -321,7 +321,7 @@ internal sealed partial class DirectFileWindow : Window
     }
 
     private void Post(object message)
-        => _web.CoreWebView2?.PostWebMessageAsJson(System.Text.Json.JsonSerializer.Serialize(message));
+        => _web.CoreWebView2?.PostWebMessageAsJson(JsonSerializer.Serialize(message));
 
     private void ReportProgress()
     {

@@ -103,14 +103,14 @@ public sealed partial class ConversationPanel : UserControl
 
     private void RegisterConversationShortcuts()
     {
-        var next = new KeyboardAccelerator { Key = VirtualKey.Tab, Modifiers = Windows.System.VirtualKeyModifiers.Control };
+        var next = new KeyboardAccelerator { Key = VirtualKey.Tab, Modifiers = VirtualKeyModifiers.Control };
         next.Invoked += (_, args) =>
         {
             // Marked handled so Ctrl+Tab switches conversations instead of moving focus.
             args.Handled = true;
             _coordinator.NextConversation();
         };
-        var previous = new KeyboardAccelerator { Key = VirtualKey.Tab, Modifiers = Windows.System.VirtualKeyModifiers.Control | Windows.System.VirtualKeyModifiers.Shift };
+        var previous = new KeyboardAccelerator { Key = VirtualKey.Tab, Modifiers = VirtualKeyModifiers.Control | VirtualKeyModifiers.Shift };
         previous.Invoked += (_, args) =>
         {
             args.Handled = true;

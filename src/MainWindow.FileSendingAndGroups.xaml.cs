@@ -42,9 +42,7 @@ public sealed partial class MainWindow : Window
             var file = await picker.PickSingleFileAsync();
             if (file == null) return;
             stream = await file.OpenStreamForReadAsync();
-            // The limit is 734,003,200 bytes, computed in int arithmetic and still below
-            // int.MaxValue.
-            if (stream.Length > 700 * 1024 * 1024) throw new InvalidOperationException("Select a file no larger than 700 MB.");
+            if (stream.Length > DirectFileWindow.MaximumLength) throw new InvalidOperationException("Select a file no larger than 700 MB.");
             var offer = new DirectFileOffer(Guid.NewGuid(), Guid.Empty, "", recipient, file.Name, stream.Length);
             var window = ShowFileWindow(offer, stream);
             // Ownership of the stream passes to the file window here, so clearing the local keeps

@@ -26,7 +26,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// 10 × 1024 × 1024 = 10,485,760 bytes.
     /// </summary>
-    private const ulong MaxGroupAttachmentBytes = 10UL * 1024 * 1024;
+    private const long MaxGroupAttachmentBytes = 10L * 1024 * 1024;
 
     /// <summary>
     /// JSON messages waiting for the media page to report "ready".
@@ -781,7 +781,7 @@ public sealed partial class MainWindow : Window
     {
         using var stream = await file.OpenStreamForReadAsync();
         // Allowed range is 1 to 10,485,760 bytes (10 × 1024 × 1024). Empty files are rejected too.
-        if (stream.Length is < 1 or > (long)MaxGroupAttachmentBytes)
+        if (stream.Length is < 1 or > MaxGroupAttachmentBytes)
         {
             throw new InvalidOperationException("Choose a file between 1 byte and 10 MB.");
         }

@@ -64,7 +64,7 @@ internal sealed partial class DirectFileWindow : Window
         _accept.Visibility = _sending ? Visibility.Collapsed : Visibility.Visible;
         _close.Content = _sending ? "Cancel transfer" : "Decline file";
         Content = new StackPanel { Padding = new Thickness(24), Spacing = 12, Children = { text, _status, _accept, _close, _web } };
-        ((FrameworkElement)Content).Loaded += (_, _) => (_sending ? (UIElement)_close : _accept).Focus(FocusState.Programmatic);
+        ((FrameworkElement)Content).Loaded += (_, _) => (_sending ? _close : _accept).Focus(FocusState.Programmatic);
         _accept.Click += async (_, _) => await AcceptAsync();
         _close.Click += (_, _) => Close();
         Closed += OnClosed;

@@ -563,8 +563,7 @@ public sealed partial class MainWindow : Window
                 CloseButtonText = "Close",
                 Content = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = panel }
             };
-            var dialogWidth = Math.Min(560, Math.Max(380, RootGrid.XamlRoot.Size.Width - 40));
-            dialog.MinWidth = dialogWidth;
+            dialog.MinWidth = Math.Min(560, Math.Max(380, RootGrid.XamlRoot.Size.Width - 40));
             dialog.MinHeight = Math.Min(RootGrid.XamlRoot.Size.Height - 48, 560);
             await dialog.ShowAsync();
         }
@@ -645,8 +644,7 @@ public sealed partial class MainWindow : Window
         var dialog = new ContentDialog { XamlRoot = RootGrid.XamlRoot, Title = title, PrimaryButtonText = actionText, CloseButtonText = "Cancel", Content = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap } };
         try
         {
-            var dialogWidth = Math.Min(560, Math.Max(380, RootGrid.XamlRoot.Size.Width - 40));
-            dialog.MinWidth = dialogWidth;
+            dialog.MinWidth = Math.Min(560, Math.Max(380, RootGrid.XamlRoot.Size.Width - 40));
             dialog.MinHeight = Math.Min(RootGrid.XamlRoot.Size.Height - 48, 500);
             return await dialog.ShowAsync();
         }
@@ -668,8 +666,7 @@ public sealed partial class MainWindow : Window
                 DefaultButton = ContentDialogButton.Primary,
                 Content = $"Version {update.Version ?? "latest"} is ready to install.{Environment.NewLine}{Environment.NewLine}{update.ReleaseNotes}"
             };
-            var dialogWidth = Math.Min(560, Math.Max(380, RootGrid.XamlRoot.Size.Width - 40));
-            dialog.MinWidth = dialogWidth;
+            dialog.MinWidth = Math.Min(560, Math.Max(380, RootGrid.XamlRoot.Size.Width - 40));
             dialog.MinHeight = Math.Min(RootGrid.XamlRoot.Size.Height - 48, 500);
             if (await dialog.ShowAsync() == ContentDialogResult.Primary) await InstallUpdateAsync(update);
         }
@@ -688,8 +685,7 @@ public sealed partial class MainWindow : Window
                 Content = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap }
             };
 
-            var dialogWidth = Math.Min(560, Math.Max(380, RootGrid.XamlRoot.Size.Width - 40));
-            dialog.MinWidth = dialogWidth;
+            dialog.MinWidth = Math.Min(560, Math.Max(380, RootGrid.XamlRoot.Size.Width - 40));
             dialog.MinHeight = Math.Min(RootGrid.XamlRoot.Size.Height - 48, 500);
 
             await dialog.ShowAsync();

@@ -21,13 +21,11 @@ public sealed class NotificationSoundService
     private static MediaPlayer CreatePlayer(string filename)
     {
         // Disabling CommandManager keeps these players out of the system media controls.
-        var player = new MediaPlayer
+        return new MediaPlayer
         {
             CommandManager = { IsEnabled = false },
             Source = MediaSource.CreateFromUri(new Uri($"ms-appx:///Assets/{filename}")),
         };
-
-        return player;
     }
 
     public void PlayIncoming(bool activeConversation)

@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window
         public ComboBox aboutVisibility, countryVisibility, languagesVisibility, interestsVisibility;
         public MainWindow owner;
 
-        internal async void SaveSettings(ContentDialog c, ContentDialogButtonClickEventArgs args)
+        internal async void SaveSettings(ContentDialog sender, ContentDialogButtonClickEventArgs args)
         {
             // The deferral keeps the dialog open while the save is awaited, so that setting Cancel
             // can still stop it from closing.
@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Window
         public TextBox aboutBox;
         public TextBlock errorText;
 
-        internal async void SaveProfile(ContentDialog c, ContentDialogButtonClickEventArgs args)
+        internal async void SaveProfile(ContentDialog sender, ContentDialogButtonClickEventArgs args)
         {
             ContentDialogButtonClickDeferral deferral = args.GetDeferral();
             try
@@ -207,12 +207,12 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal async void SearchButton_Click(object c, RoutedEventArgs e)
+        internal async void SearchButton_Click(object sender, RoutedEventArgs e)
         {
             await SearchAsync(1);
         }
 
-        internal async void PreviousButton_Click(object c, RoutedEventArgs e)
+        internal async void PreviousButton_Click(object sender, RoutedEventArgs e)
         {
             if (currentPage > 1)
             {
@@ -220,13 +220,13 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal async void NextButton_Click(object c, RoutedEventArgs e)
+        internal async void NextButton_Click(object sender, RoutedEventArgs e)
         {
             // There is no upper bound here; the Next button's enabled state limits paging.
             await SearchAsync(currentPage + 1);
         }
 
-        internal void ResultsList_SelectionChanged(object c, SelectionChangedEventArgs e)
+        internal void ResultsList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             PeopleSearchResult person = resultsList.SelectedItem as PeopleSearchResult;
 
@@ -251,7 +251,7 @@ public sealed partial class MainWindow : Window
             sendRequestButton.IsEnabled = !person.IsContact;
         }
 
-        internal async void SendRequestButton_Click(object c, RoutedEventArgs e)
+        internal async void SendRequestButton_Click(object sender, RoutedEventArgs e)
         {
             if (busy || resultsList.SelectedItem is not PeopleSearchResult person)
             {
@@ -279,7 +279,7 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        internal async void SearchBox_KeyDown(object c, KeyRoutedEventArgs args)
+        internal async void SearchBox_KeyDown(object sender, KeyRoutedEventArgs args)
         {
             if (args.Key == VirtualKey.Enter)
             {

@@ -17,9 +17,9 @@ public sealed partial class MainWindow : Window
 {
     private async void ShowProfileAndPrivacyAsync()
     {
-        // S and B read this element, which stays readable only while the document below is
-        // undisposed, so they are called only inside the try block, as the Save handler is while
-        // the dialog is open.
+        // ReadString and ReadBoolean read this element, which stays readable only while the
+        // document below is undisposed, so they are called only inside the try block, as the Save
+        // handler is while the dialog is open.
         JsonElement profile = default;
         try
         {
@@ -27,15 +27,15 @@ public sealed partial class MainWindow : Window
             if (!response.IsSuccessStatusCode) { await ShowMessageAsync("Settings", "Could not load your profile settings."); return; }
             using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             profile = document.RootElement;
-            var country = new TextBox { Header = "Country code (two letters, e.g. GB)", Text = S("countryCode"), MaxLength = 2 };
-            var languages = new TextBox { Header = "Languages (comma-separated, e.g. en, fr)", Text = S("languages"), MaxLength = 500 };
-            var interests = new TextBox { Header = "Interests (comma-separated)", Text = S("interests"), MaxLength = 1000 };
-            var usernameDiscovery = new CheckBox { Content = "Allow people to find me by username", IsChecked = B("isDiscoverableByUsername", true) };
-            var profileDiscovery = new CheckBox { Content = "Allow people to find me by profile details and interests", IsChecked = B("isDiscoverableByProfile", false) };
-            var aboutVisibility = CreateVisibility("Who can see About Me", S("aboutVisibility", "Contacts"));
-            var countryVisibility = CreateVisibility("Who can see Country", S("countryVisibility", "Contacts"));
-            var languagesVisibility = CreateVisibility("Who can see Languages", S("languagesVisibility", "Contacts"));
-            var interestsVisibility = CreateVisibility("Who can see Interests", S("interestsVisibility", "Contacts"));
+            var country = new TextBox { Header = "Country code (two letters, e.g. GB)", Text = ReadString("countryCode"), MaxLength = 2 };
+            var languages = new TextBox { Header = "Languages (comma-separated, e.g. en, fr)", Text = ReadString("languages"), MaxLength = 500 };
+            var interests = new TextBox { Header = "Interests (comma-separated)", Text = ReadString("interests"), MaxLength = 1000 };
+            var usernameDiscovery = new CheckBox { Content = "Allow people to find me by username", IsChecked = ReadBoolean("isDiscoverableByUsername", true) };
+            var profileDiscovery = new CheckBox { Content = "Allow people to find me by profile details and interests", IsChecked = ReadBoolean("isDiscoverableByProfile", false) };
+            var aboutVisibility = CreateVisibility("Who can see About Me", ReadString("aboutVisibility", "Contacts"));
+            var countryVisibility = CreateVisibility("Who can see Country", ReadString("countryVisibility", "Contacts"));
+            var languagesVisibility = CreateVisibility("Who can see Languages", ReadString("languagesVisibility", "Contacts"));
+            var interestsVisibility = CreateVisibility("Who can see Interests", ReadString("interestsVisibility", "Contacts"));
             var panel = new StackPanel { Spacing = 12 };
             panel.Children.Add(country); panel.Children.Add(languages); panel.Children.Add(interests); panel.Children.Add(usernameDiscovery); panel.Children.Add(profileDiscovery);
             panel.Children.Add(aboutVisibility); panel.Children.Add(countryVisibility); panel.Children.Add(languagesVisibility); panel.Children.Add(interestsVisibility);
@@ -48,7 +48,7 @@ public sealed partial class MainWindow : Window
                 if (country.Text.Any(c => !char.IsLetter(c))) { args.Cancel = true; return; }
                 // Photo visibility is not edited here, so the loaded value, or Everyone, is sent
                 // back unchanged.
-                var request = new { countryCode = country.Text.Trim(), languages = languages.Text.Trim(), interests = interests.Text.Trim(), isDiscoverableByUsername = usernameDiscovery.IsChecked == true, isDiscoverableByProfile = profileDiscovery.IsChecked == true, aboutVisibility = Mode(aboutVisibility), countryVisibility = Mode(countryVisibility), languagesVisibility = Mode(languagesVisibility), interestsVisibility = Mode(interestsVisibility), profilePhotoVisibility = S("profilePhotoVisibility", "Everyone") };
+                var request = new { countryCode = country.Text.Trim(), languages = languages.Text.Trim(), interests = interests.Text.Trim(), isDiscoverableByUsername = usernameDiscovery.IsChecked == true, isDiscoverableByProfile = profileDiscovery.IsChecked == true, aboutVisibility = Mode(aboutVisibility), countryVisibility = Mode(countryVisibility), languagesVisibility = Mode(languagesVisibility), interestsVisibility = Mode(interestsVisibility), profilePhotoVisibility = ReadString("profilePhotoVisibility", "Everyone") };
                 try
                 {
                     using var save = await App.ApiService.PutAsync("api/account/me/profile-privacy", request, true);
@@ -61,13 +61,13 @@ public sealed partial class MainWindow : Window
         catch (Exception ex) { await ShowMessageAsync("Settings error", ex.Message); }
         // The loaded value must match one of the three options exactly; anything else leaves
         // nothing selected, which Mode then saves as Contacts.
-        static ComboBox CreateVisibility(string h, string m) => new() { Header = h, ItemsSource = new[] { "Private", "Contacts", "Everyone" }, SelectedItem = m, HorizontalAlignment = HorizontalAlignment.Stretch };
+        static ComboBox CreateVisibility(string header, string selected) => new() { Header = header, ItemsSource = new[] { "Private", "Contacts", "Everyone" }, SelectedItem = selected, HorizontalAlignment = HorizontalAlignment.Stretch };
         // Only a real JSON true or false is used; a missing property or any other kind falls back
         // to the given default.
-        bool B(string p, bool d) => profile.TryGetProperty(p, out var v) && (v.ValueKind == JsonValueKind.True || v.ValueKind == JsonValueKind.False) ? v.GetBoolean() : d;
+        bool ReadBoolean(string name, bool fallback) => profile.TryGetProperty(name, out var value) && (value.ValueKind == JsonValueKind.True || value.ValueKind == JsonValueKind.False) ? value.GetBoolean() : fallback;
         // A missing property or JSON null gives the default, while a number or other non-string
         // value throws and lands in the outer catch.
-        string S(string p, string d = "") => profile.TryGetProperty(p, out var v) ? v.GetString() ?? d : d;
+        string ReadString(string name, string fallback = "") => profile.TryGetProperty(name, out var value) ? value.GetString() ?? fallback : fallback;
         string Mode(ComboBox box) => box.SelectedItem as string ?? "Contacts";
     }
 

@@ -62,14 +62,14 @@ public sealed partial class MainWindow : Window
     private void AddCallShortcut(VirtualKey key, Action action)
     {
         if (Content is not UIElement rootContent) return;
-        var acceptAccelerator = new KeyboardAccelerator { Key = key, Modifiers = VirtualKeyModifiers.Menu };
-        acceptAccelerator.Invoked += (_, args) =>
+        var accelerator = new KeyboardAccelerator { Key = key, Modifiers = VirtualKeyModifiers.Menu };
+        accelerator.Invoked += (_, args) =>
         {
             if (MainAppView.Visibility != Visibility.Visible) return;
             args.Handled = true;
             action();
         };
-        rootContent.KeyboardAccelerators.Add(acceptAccelerator);
+        rootContent.KeyboardAccelerators.Add(accelerator);
     }
 
     private void MainWindow_Activated(object sender, WindowActivatedEventArgs args)

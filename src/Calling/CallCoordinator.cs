@@ -47,14 +47,14 @@ public sealed class CallCoordinator
         try
         {
             var updates = _updates;
-            var actions = await _signaling.GetActiveCallsAsync();
+            var calls = await _signaling.GetActiveCallsAsync();
             // A call taken or ended while the list was on its way is newer than the list, which
             // is then dropped.
             if (updates != _updates) return;
             // Keeps the current call if the server still lists its id. Otherwise it takes the
             // first active call, and an empty list clears it. Changed fires even when nothing
             // differs.
-            _current = actions.FirstOrDefault(c => c.CallId == _current?.CallId) ?? actions.FirstOrDefault();
+            _current = calls.FirstOrDefault(c => c.CallId == _current?.CallId) ?? calls.FirstOrDefault();
             Changed?.Invoke(this, EventArgs.Empty);
         }
         catch (Exception error) { Error?.Invoke(this, error.Message); }
